@@ -1,0 +1,7 @@
+namespace EvriTro.Models;
+
+public enum GospelSource
+{
+    Server,
+    Local,
+}

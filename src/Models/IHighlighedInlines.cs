@@ -1,0 +1,8 @@
+namespace EvriTro.Models;
+
+using Avalonia.Controls.Documents;
+
+public interface IHighlighedInlines
+{
+    Inline[] HighlightedInlines { get; }
+}

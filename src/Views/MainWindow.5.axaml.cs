@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reactive;
+using System.Reactive.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.Styling;
+using Avalonia.Platform.Storage;
+using ReactiveUI;
+using EvriTro.Services;
+using EvriTro.ViewModels;
+using Serilog;
+using Path = System.IO.Path;
+using EvriTro.Core;
+using Avalonia.Controls.Shapes;
+using System.Text.Json;
+
+namespace EvriTro.Views;
+public sealed class NullToBoolConverter : IValueConverter
+{
+    public bool Invert { get; set; }
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        var isNotNull = value != null;
+        return Invert ? !isNotNull : isNotNull;
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        BindingOperations.DoNothing;
+}
+
+public sealed class PaddingConverter : IMultiValueConverter
+{
+    public object Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (values[0] is double w && values[1] is double h)
+        {
+            if (double.IsNaN(w) || double.IsNaN(h))
+                return new Thickness(0);
+            var pw = w * 0.02;
+            var ph = h * 0.02;
+            return new Thickness(pw, ph);
+        }
+        return new Thickness(0);
+    }
+}
+
+public partial class MainWindow : GlobalKeyHandlerWindow
+{
+    private Control BuildInfoHistoryItem()
+    {
+        var card = new Border
+        {
+            Margin = new Thickness(0, 0, 0, 3),
+            Padding = new Thickness(8, 8, 8, 8),
+            CornerRadius = new CornerRadius(6, 6, 6, 6)
+        };
+        card[!Border.BackgroundProperty] = new DynamicResourceExtension("SystemChromeLowColor");
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto")
+        };
+        card.Child = grid;
+
+        var header = new StackPanel();
+        grid.Children.Add(header);
+        Grid.SetColumn(header, 0);
+        Grid.SetRow(header, 0);
+        Grid.SetColumnSpan(header, 2);
+
+        var question = new TextBlock();
+        header.Children.Add(question);
+        question[!TextBlock.TextProperty] = new Binding("Question");
+        question.FontWeight = FontWeight.SemiBold;
+        question.TextTrimming = TextTrimming.CharacterEllipsis;
+
+        var answer = new TextBlock();
+        header.Children.Add(answer);
+        answer[!TextBlock.TextProperty] = new Binding("Answer")
+        {
+            Converter = this.FindResource("TwoLineConverter") as IValueConverter
+        };
+        answer.FontSize = 12;
+        answer[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
+        answer.MaxLines = 2;
+        answer.TextTrimming = TextTrimming.CharacterEllipsis;
+        answer.TextWrapping = TextWrapping.NoWrap;
+
+        var activeBadge = new TextBlock();
+        grid.Children.Add(activeBadge);
+        Grid.SetColumn(activeBadge, 1);
+        Grid.SetRow(activeBadge, 0);
+        activeBadge.Text = "활성";
+        activeBadge[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColor");
+        activeBadge.FontWeight = FontWeight.Bold;
+        activeBadge.HorizontalAlignment = HorizontalAlignment.Right;
+        activeBadge[!Visual.IsVisibleProperty] = new Binding("IsAnswered");
+
+        var answeredAt = new TextBlock();
+        grid.Children.Add(answeredAt);
+        Grid.SetColumn(answeredAt, 0);
+        Grid.SetRow(answeredAt, 1);
+        Grid.SetColumnSpan(answeredAt, 2);
+        answeredAt[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
+        answeredAt.FontSize = 11;
+        answeredAt[!TextBlock.TextProperty] = new Binding("AnsweredAtDisplay")
+        {
+            StringFormat = "{0:yyyy-MM-dd HH:mm}"
+        };
+
+        var actions = new StackPanel();
+        grid.Children.Add(actions);
+        Grid.SetColumn(actions, 0);
+        Grid.SetRow(actions, 2);
+        Grid.SetColumnSpan(actions, 2);
+        actions.Orientation = Orientation.Horizontal;
+        actions.HorizontalAlignment = HorizontalAlignment.Right;
+        actions.Spacing = 6;
+        actions.Margin = new Thickness(0, 2, 0, 0);
+
+        var setActiveButton = new Button();
+        actions.Children.Add(setActiveButton);
+        setActiveButton.Content = "활성";
+        setActiveButton[!Button.CommandProperty] = new Binding("SetActiveCommand");
+
+        var removeButton = new Button();
+        actions.Children.Add(removeButton);
+        removeButton.Content = "삭제";
+        removeButton[!Button.CommandProperty] = new Binding("RemoveCommand");
+
+        return card;
+    }
+}
