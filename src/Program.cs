@@ -12,7 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.VisualTree;
-using EvriTro.Core;
+using EvriTro.Services;
 
 namespace EvriTro;
 
@@ -33,9 +33,13 @@ sealed class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        var startup = SingleInstanceGuard.ParseStartupArgs(args);
+        args = startup.AppArgs;
         using var singleInstance = CreateSingleInstanceMutex();
-        // A second instance, or a mutex failure, exits here before any logger exists.
-        if (singleInstance == null || !TryAcquireSingleInstance(singleInstance))
+        // A second instance, or a mutex failure, exits here before any logger exists. A restarted
+        // process waits for the previous instance to release the mutex instead.
+        if (singleInstance == null ||
+            !SingleInstanceGuard.TryAcquire(singleInstance, startup.IsRestartHandoff, onError: WriteStartupError))
             return;
 
         try
@@ -108,25 +112,6 @@ sealed class Program
         {
             WriteStartupError("Failed to create the single-instance mutex", ex);
             return null;
-        }
-    }
-
-    private static bool TryAcquireSingleInstance(Mutex singleInstance)
-    {
-        try
-        {
-            // A zero timeout makes this a non-blocking check.
-            return singleInstance.WaitOne(TimeSpan.Zero);
-        }
-        catch (AbandonedMutexException)
-        {
-            // A previous instance exited unexpectedly while owning the mutex.
-            return true;
-        }
-        catch (Exception ex)
-        {
-            WriteStartupError("Failed to acquire the single-instance mutex", ex);
-            return false;
         }
     }
 

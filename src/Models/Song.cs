@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.DataAnnotations.Schema;
+using TableAttribute = SQLite.TableAttribute;
 
 namespace EvriTro.Models;
 

@@ -29,6 +29,18 @@ public class WordFilteredSong : FilteredSong, IDisposable
     /// <summary>검색된 절</summary>
     public string MatchedVerse { get; }
 
+    public WordFilteredSong(Song song, string word, bool isTitle, SearchWindow? parentWindow) : base(song)
+    {
+        _song = song;
+        FilterWord = word;
+        _isTitle = isTitle;
+        // The first verse containing the word, shown as "1절 - text". Both stay empty for title
+        // matches or when no verse contains the word.
+        MatchedVerseRecord = isTitle ? null : song.Verses.FirstOrDefault(a => a.Text.Contains(word, StringComparison.Ordinal));
+        MatchedVerse = MatchedVerseRecord is { } record ? $"{record.Verse} - {record.Text}" : string.Empty;
+        _parentWindow = parentWindow;
+    }
+
     protected override Inline[] GetHighlightedInlines()
     {
         var inlines = new List<Inline>();

@@ -117,6 +117,11 @@ public class DatabaseUpdater : IDisposable
     }
 
     /// <summary>
+    /// Whether the last <see cref="CheckAsync"/> reached the server, and what it answered.
+    /// </summary>
+    public UpdateCheckOutcome LastOutcome { get; private set; }
+
+    /// <summary>
     /// Check for a server update (independent per file)
     /// </summary>
     public async Task<UpdateCheckData?> CheckAsync(CancellationToken ct = default)
@@ -134,6 +139,7 @@ public class DatabaseUpdater : IDisposable
 
             var checkResult = await _apiClient.CheckForUpdateAsync(
                 settings.CurrentVersion, localBibleHash, localHymnHash, localNewsongHash, localGospelHash, ct);
+            LastOutcome = new UpdateCheckOutcome(checkResult is { Result: true }, checkResult?.Data);
 
             // Both "no update" and a failed check return null. LastChecked is recorded only when
             // an update is offered.
@@ -149,6 +155,7 @@ public class DatabaseUpdater : IDisposable
         catch (Exception ex)
         {
             Log.Warning(ex, "Update check failed");
+            LastOutcome = new UpdateCheckOutcome(false, null);
             return null;
         }
     }

@@ -14,7 +14,7 @@ public interface IGlobalSettings
     public bool AutoCopyToClipboard { get; set; }
     public event EventHandler? AutoCopyToClipboardChanged;
 
-    public string LastSeenVersion { get; set; }
+    public string? LastSeenVersion { get; set; }
     // --- Persistence diagnostics ---
     //
     // Setting a property above does NOT immediately write to disk — writes are

@@ -3,7 +3,7 @@ namespace EvriTro.ViewModels;
 /// <summary>
 /// Owns document lifecycle operations for prompt windows.
 /// Separates lifecycle/profile concerns from the UI-facing
-/// <see cref="PromptWindowViewModel"/>.
+/// <see cref="PromptViewModel"/>.
 /// </summary>
 public interface IPromptDocumentCoordinator
 {

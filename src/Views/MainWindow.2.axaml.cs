@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Reactive;
 using System.Reflection;
 using System.Threading.Tasks;
 using Avalonia;
@@ -326,6 +325,7 @@ namespace EvriTro.Views
             {
                 startInfo.FileName = processPath!;
                 startInfo.ArgumentList.Add(entryPath);
+                startInfo.ArgumentList.Add(SingleInstanceGuard.RestartHandoffArgument);
                 return startInfo;
             }
 
@@ -333,6 +333,7 @@ namespace EvriTro.Views
             if (string.IsNullOrEmpty(exePath)) return null;
 
             startInfo.FileName = exePath;
+            startInfo.ArgumentList.Add(SingleInstanceGuard.RestartHandoffArgument);
             return startInfo;
         }
 
@@ -366,7 +367,7 @@ namespace EvriTro.Views
         private void OnPageUp(object? sender, CommandEventArgs e)
         {
             Log.Debug("OnPageUp");
-            if (ViewModel.ContentPanelVM.PromptMode is PromptMode.GospelRagel or PromptMode.GospelMulti
+            if (ViewModel.ContentPanelVM.PromptMode is PromptMode.Hymn or PromptMode.NewSong
                 or PromptMode.GospelSong)
             {
                 e.Handled = ContentPanel.PageUp();
@@ -376,7 +377,7 @@ namespace EvriTro.Views
         private void OnPageDown(object? sender, CommandEventArgs e)
         {
             Log.Debug("OnPageDown");
-            if (ViewModel.ContentPanelVM.PromptMode is PromptMode.GospelRagel or PromptMode.GospelMulti
+            if (ViewModel.ContentPanelVM.PromptMode is PromptMode.Hymn or PromptMode.NewSong
                 or PromptMode.GospelSong)
             {
                 e.Handled = ContentPanel.PageDown();

@@ -24,13 +24,6 @@ using Avalonia.Input.Platform;
 using EvriTro.Models;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using EvriTro.ViewModels.DialogViewModels;
-using EvriTro.Construction;
-using EvriTro.Controls;
-using EvriTro.Converters;
-using EvriTro.Helpers;
-using EvriTro.ViewModels.PopupViewModels;
-using EvriTro.Views.PopupViews;
 
 namespace EvriTro.Views;
 
@@ -44,15 +37,15 @@ public partial class MainWindow : GlobalKeyHandlerWindow
     private ContentPanel ContentPanel = null!;
 
     // AppSettings
-    public bool IsAutoCopyEnabled => AppSettings.IsAutoCopyEnabled;
+    public bool IsAutoCopyEnabled => AppServices.Settings.AutoCopyToClipboard;
 
     // Layout
     private void InitializeComponent()
     {
         var invertBoolConverter = new InvertBoolConverter();
-        var hasActiveDocumentConverter = new HasActiveDocumentConverter();
-        var missingActiveDocumentConverter = new MissingActiveDocumentConverter();
-        var fourLineConverter = new FourLineConverter();
+        var hasActiveDocumentConverter = new NullToBoolConverter();
+        var missingActiveDocumentConverter = new NullToBoolConverter { Invert = true };
+        var fourLineConverter = new SingleLineConverter { MaxLines = 4 };
 
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://EvriTro/Assets/icon.ico")));
         Title = "";
@@ -85,11 +78,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
 
         Resources.Add("HasActiveDocumentConverter", hasActiveDocumentConverter);
         Resources.Add("MissingActiveDocumentConverter", missingActiveDocumentConverter);
-        Resources.Add("PromptModeIsMemoConverter", new PromptModeIsMemoConverter());
-        Resources.Add("PromptModeIsGospelSongConverter", new PromptModeIsGospelSongConverter());
-        Resources.Add("TwoLineConverter", new TwoLineConverter());
-        Resources.Add("FourLineConverter", fourLineConverter);
-        Resources.Add("InvertBoolConverter", invertBoolConverter);
+        AddPromptSectionResources(Resources);
 
         var root = new Grid
         {
@@ -249,7 +238,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         var updateVersion = new TextBlock { FontSize = 12 };
         BindResource(updateVersion, TextBlock.ForegroundProperty, "UpdateBannerBodyBrush");
         BindTo(updateVersion, Visual.IsVisibleProperty, "IsDownloadingUpdate", invertBoolConverter);
-        BindTo(updateVersion, TextBlock.TextProperty, "LatestUpdate.Version", stringFormat: "최신 버전 v{0}");
+        BindTo(updateVersion, TextBlock.TextProperty, "LatestUpdate.LatestVersion", stringFormat: "최신 버전 v{0}");
         updateTextPanel.Children.Add(updateVersion);
 
         var downloadTitle = new TextBlock { FontWeight = FontWeight.SemiBold };
@@ -390,8 +379,8 @@ public partial class MainWindow : GlobalKeyHandlerWindow
 
         var promptSections = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildPromptSectionsPanel),
-            ItemTemplate = new FuncDataTemplate<PromptSectionViewModel>((section, _) => BuildPromptSectionView(section)),
+            ItemsPanel = CreatePromptSectionItemsPanel(),
+            ItemTemplate = new FuncDataTemplate<PromptSectionViewModel>((_, _) => CreatePromptSectionExpander()),
         };
         BindTo(promptSections, ItemsControl.ItemsSourceProperty, "PromptSections");
         PromptModeGrid.Children.Add(promptSections);
@@ -476,181 +465,5 @@ public partial class MainWindow : GlobalKeyHandlerWindow
             button.Margin = new Thickness(0, 0, 6, 0);
         }
         return button;
-    }
-
-    // Events
-    private void SearchButton_OnClick(object? sender, RoutedEventArgs e) =>
-        _ = TopLevel.GetTopLevel(this).LaunchUriAsync(new Uri("https://verse-finder.example"));
-
-    private async void Guide_OnClick(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            var window = TopLevel.GetTopLevel(this) as Window;
-            var page = new GuidePage();
-
-            var result = await GuideDialog.ShowDialog<bool?>(window!, page);
-            if (result != null)
-            {
-                _ = KeySettingManager.ReloadOverridesAsync();
-            }
-        }
-        catch (Exception ex)
-        {
-            ShowError(ex, "가이드", "가이드 열기에서 예기치 않은 오류가 발생했습니다.");
-        }
-    }
-
-    private async void Prompt_OnClick(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            if (PromptModeGrid?.IsVisible == true)
-            {
-                HidePromptToggle();
-            }
-            else
-            {
-                ShowPromptToggle();
-            }
-        }
-        catch (Exception ex)
-        {
-            ShowError(ex, "프롬프트 선택", "프롬프트를 여는 중 예기치 않은 오류가 발생했습니다.");
-        }
-    }
-
-    private void Setting_OnClick(object? sender, RoutedEventArgs e) =>
-        NavigationService.NavigateTo(new SettingsPageViewModel());
-
-    private async void EditPrompt_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button button || button.Tag is not PromptItemViewModel vm)
-            return;
-
-        try
-        {
-            var window = TopLevel.GetTopLevel(this) as Window;
-            var dialogViewModel = new EditPromptDialogViewModel(
-                itemId: vm.Id,
-                itemType: vm.IsMemo
-                    ? "memo"
-                    : "hymn",
-                title: vm.Title,
-                content: vm.Content);
-
-            var result = await EditPromptDialog.ShowDialog(window!, dialogViewModel);
-
-            if (result)
-            {
-                vm.Title = dialogViewModel.Title;
-                vm.Content = dialogViewModel.Content;
-            }
-        }
-        catch (Exception ex)
-        {           
-            ShowError(ex, "프롬프트 수정", "프롬프트 수정에서 예기치 않은 오류가 발생했습니다.");
-        }
-    }
-
-    private async void DeletePrompt_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button button ||
-            button.Tag is not PromptItemViewModel vm ||
-            PromptList.ItemsSource is not System.Collections.IEnumerable en)
-        {
-            return;
-        }
-
-        var viewModels = en.OfType<PromptSectionViewModel>().ToList();
-        var sectionVm = viewModels.FirstOrDefault(s => s.Items.Contains(vm));
-
-        if (sectionVm == null)
-        {
-            return;
-        }
-
-        // Find document containing this prompt item
-        var doc = Documents.Items.FirstOrDefault(d => d.PromptVersesVM.Any(p => p == sectionVm));
-        if (doc == null)
-        {
-            return;
-        }
-
-        sectionVm.Items.Remove(vm);
-
-        try
-        {
-            // Remove from in-memory doc immediately
-            RemoveItemFromDoc(doc, vm.Id, vm.IsMemo);
-            _ = DataPersistenceService.RemovePromptAsync(doc);
-        }
-        catch (Exception ex)
-        {
-            Console.WriteLine(ex.Message);
-            ShowError(ex, "프롬프트 삭제", "프롬프트 삭제 중 오류가 발생했습니다.");
-        }
-    }
-    
-    private void AutoCopyToggle_OnIsCheckedChanged(object? sender, RoutedEventArgs e)
-    {
-        var toggle = (ToggleButton)sender!;
-        AppSettings.IsAutoCopyEnabled = toggle.IsChecked == true;
-    }
-
-    private void AddPromptData_OnClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button button || 
-            button.Tag is not BibleVerse bibleVerse || 
-            DataContext is not MainWindowViewModel vm)
-        {
-            return;
-        }
-        vm.AddPromptDataCommand.Execute((bibleVerse.BibleRowId, bibleVerse.VerseNumber));
-    }
-
-    private async void ContentPanel_OnRemoved(object? sender, RoutedEventArgs e)
-    {
-        var tabContent = ContentPanel.TabContentControl.Content as PageHostControl;
-        var document = ContentPanel.SelectedItem;
-
-        if (tabContent is null || document is null)
-        {
-            return;
-        }
-
-        if (document.HasCardContent)
-        {
-            var window = TopLevel.GetTopLevel(this) as Window;
-            var result = await ConfirmationDialog.ShowDialog<bool?>(window!,
-                "문서 닫기 확인",
-                "PDF 보기 상태가 닫히며 현재 문서도 닫습니다. 계속하시겠습니까?");
-
-            if (result is not true)
-                return;
-
-            if (document.CardViewModel is { } card)
-            {
-                await DocumentCardStore.ArchiveCardAsync(document, card);
-
-                if (card.SelectedReader is { } reader)
-                {
-                    var index = document.CardViewModel.TabViewModels.IndexOf(reader);
-                    document.CardViewModel.RemoveViewModel(index);
-                }
-            }
-        }
-        
-        tabContent.Close();
-        // Ensure the document is removed from the tab container
-        ContentPanel.CloseSelectedItem();
-        _ = Documents.DeleteDocumentAsync(document);
-        await SaveData();
-    }
-
-
-    private void ContentPanel_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        _ = HideOrShowBibleAreaAsync(ContentPanel.SelectedItem?.HasCardContent != true);
     }
 }

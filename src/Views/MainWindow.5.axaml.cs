@@ -25,7 +25,6 @@ using EvriTro.Services;
 using EvriTro.ViewModels;
 using Serilog;
 using Path = System.IO.Path;
-using EvriTro.Core;
 using Avalonia.Controls.Shapes;
 using System.Text.Json;
 
@@ -61,7 +60,7 @@ public sealed class PaddingConverter : IMultiValueConverter
 
 public partial class MainWindow : GlobalKeyHandlerWindow
 {
-    private Control BuildInfoHistoryItem()
+    private Control CreatePromptDocumentItemView()
     {
         var card = new Border
         {
@@ -86,13 +85,13 @@ public partial class MainWindow : GlobalKeyHandlerWindow
 
         var question = new TextBlock();
         header.Children.Add(question);
-        question[!TextBlock.TextProperty] = new Binding("Question");
+        question[!TextBlock.TextProperty] = new Binding("Title");
         question.FontWeight = FontWeight.SemiBold;
         question.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var answer = new TextBlock();
         header.Children.Add(answer);
-        answer[!TextBlock.TextProperty] = new Binding("Answer")
+        answer[!TextBlock.TextProperty] = new Binding("Preview")
         {
             Converter = this.FindResource("TwoLineConverter") as IValueConverter
         };
@@ -110,7 +109,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         activeBadge[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColor");
         activeBadge.FontWeight = FontWeight.Bold;
         activeBadge.HorizontalAlignment = HorizontalAlignment.Right;
-        activeBadge[!Visual.IsVisibleProperty] = new Binding("IsAnswered");
+        activeBadge[!Visual.IsVisibleProperty] = new Binding("IsActive");
 
         var answeredAt = new TextBlock();
         grid.Children.Add(answeredAt);
@@ -119,7 +118,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         Grid.SetColumnSpan(answeredAt, 2);
         answeredAt[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
         answeredAt.FontSize = 11;
-        answeredAt[!TextBlock.TextProperty] = new Binding("AnsweredAtDisplay")
+        answeredAt[!TextBlock.TextProperty] = new Binding("LastModified")
         {
             StringFormat = "{0:yyyy-MM-dd HH:mm}"
         };

@@ -8,6 +8,7 @@ using Avalonia.Controls.Notifications;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using EvriTro.Models;
 using EvriTro.Services;
@@ -95,6 +96,8 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         };
 
         model.ClipboardTextRequested += OnClipboardTextRequested;
+        model.NoticeRequested += (title, body) => Dispatcher.UIThread.Post(() =>
+            _notificationManager?.Show(new Notification(title, body, NotificationType.Warning)));
 
         // Load the auto-copy toggle from settings; the sync flag keeps the change
         // handler from saving the loaded value back.

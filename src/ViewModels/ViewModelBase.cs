@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace EvriTro.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}
