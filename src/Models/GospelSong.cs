@@ -22,6 +22,18 @@ public class GospelSong
 
     public GospelSource Source { get; set; } = GospelSource.Local;
 
+    /// <summary>
+    /// A local copy of a server song (OriginUuid set) asks for an update of it; any other song asks
+    /// to be created.
+    /// </summary>
+    public GospelChangeRequestType PendingRequestType =>
+        string.IsNullOrEmpty(Record.OriginUuid) ? GospelChangeRequestType.Create : GospelChangeRequestType.Update;
+
+    /// <summary>Reads back the request id that <see cref="StampPendingRegistration"/> stored as text.</summary>
+    public bool TryGetRequestId(out int requestId) =>
+        int.TryParse(Record.PendingRequestId, System.Globalization.NumberStyles.None,
+            System.Globalization.CultureInfo.InvariantCulture, out requestId);
+
     public GospelSong(GospelSongRecord record)
     {
         Record = record;

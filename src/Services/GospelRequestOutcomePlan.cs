@@ -44,7 +44,7 @@ public sealed record GospelRequestOutcomePlan(
         foreach (GospelSong song in openRequests)
         {
             if (!song.TryGetRequestId(out int requestId)) continue;
-            if (!statusesById.TryGetValue(requestId, out GospelChangeRequestStatus? status)) continue;
+            if (!statusesById.TryGetValue(requestId, out GospelChangeRequestStatus status)) continue;
 
             if (status.IsRejected)
             {

@@ -141,7 +141,17 @@ public sealed class ProfileService : IProfileService
 
         entry.Name = trimmed;
         if (entry.Id == _activeId)
-            LoadIntoActive(entry);
+        {
+            _loadingActive = true;
+            try
+            {
+                Active.Name = trimmed;
+            }
+            finally
+            {
+                _loadingActive = false;
+            }
+        }
         ProfilesChanged?.Invoke(this, EventArgs.Empty);
     }
 

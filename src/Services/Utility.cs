@@ -27,7 +27,10 @@ public static class Utility
     /// </summary>
     public static string GetApplicationDataPath()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppFolderName);
+        // Create: without it GetFolderPath returns "" when the folder does not exist yet (e.g. no
+        // ~/.config on a fresh machine), and the files would land in the working directory.
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        var path = Path.Combine(appData, AppFolderName);
         Directory.CreateDirectory(path);
         return path;
     }
@@ -142,9 +145,18 @@ public static class Utility
             Directory.CreateDirectory(directory);
 
         var json = JsonSerializer.Serialize(value, typeInfo);
-        var tempPath = path + ".tmp";
-        File.WriteAllText(tempPath, json);
-        File.Move(tempPath, path, overwrite: true);
+        // A unique temp name, so two saves of the same file at once never share one.
+        var tempPath = $"{path}.{Guid.NewGuid():N}.tmp";
+        try
+        {
+            File.WriteAllText(tempPath, json);
+            File.Move(tempPath, path, overwrite: true);
+        }
+        finally
+        {
+            if (File.Exists(tempPath))
+                File.Delete(tempPath);
+        }
     }
 
     private static void TryWriteJson<T>(string path, T value, JsonTypeInfo<T> typeInfo)

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using EvriTro.Models;
 
 namespace EvriTro.ViewModels;
@@ -160,7 +161,7 @@ public sealed class GospelEditViewModel : ViewModelBase
     /// <summary>Append a new (empty-text) verse labelled with the first unused
     /// numbered label ("1절", "2절", …) so repeated clicks don't stack identical
     /// labels.</summary>
-    public ReactiveCommand<Unit, Unit> AddVerseCommand { get; }
+    public ReactiveCommand<RxVoid, RxVoid> AddVerseCommand { get; }
 
     /// <summary>Remove the given verse/section.</summary>
     public void RemoveVerse(GospelVerseEditItem item) => Verses.Remove(item);

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using Avalonia.Threading;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using Serilog;
 using EvriTro.Services;
 using EvriTro.Services.Auth;
@@ -118,10 +119,10 @@ public sealed class LoginViewModel : ViewModelBase, IDeviceCodePresenter, IDispo
         private set => this.RaiseAndSetIfChanged(ref _canRetry, value);
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> OpenBrowserCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RetryCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CancelCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CopyCodeCommand { get; }
+    public ReactiveCommand<RxVoid, RxVoid> OpenBrowserCommand { get; }
+    public ReactiveCommand<RxVoid, RxVoid> RetryCommand { get; }
+    public ReactiveCommand<RxVoid, RxVoid> CancelCommand { get; }
+    public ReactiveCommand<RxVoid, RxVoid> CopyCodeCommand { get; }
 
     /// <summary>Begin (or restart) the device-code sign-in flow.</summary>
     public void Start()

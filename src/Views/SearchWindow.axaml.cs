@@ -366,6 +366,8 @@ public partial class SearchWindow : Window
                 }
                 catch (Exception)
                 {
+                    // An unknown book limit finds nothing, rather than every verse unfiltered.
+                    finalResult = [];
                     return;
                 }
             }

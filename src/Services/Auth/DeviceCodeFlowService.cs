@@ -42,7 +42,7 @@ public sealed class DeviceCodeFlowService
         var issue = await IssueAsync(ct);
         ct.ThrowIfCancellationRequested();
 
-        presenter.OnCodeIssued(issue.UserCode, "https://devicelogin.example/auth/device");
+        presenter.OnCodeIssued(issue.UserCode, ServerEndpoints.Resolve("https://devicelogin.example/auth/device"));
         Log.Information(
             "Device code issued (userCode {Prefix}…), awaiting browser authorization",
             Prefix(issue.UserCode));
@@ -118,7 +118,7 @@ public sealed class DeviceCodeFlowService
         cts.CancelAfter(RequestTimeout);
 
         using var content = new StringContent(body, Encoding.UTF8, "application/json");
-        using var response = await _httpClient.PostAsync("https://app.devicelogin.example/auth/device/issue", content, cts.Token);
+        using var response = await _httpClient.PostAsync(ServerEndpoints.Resolve("https://app.devicelogin.example/auth/device/issue"), content, cts.Token);
 
         var json = await response.Content.ReadAsStringAsync(cts.Token);
         if (!response.IsSuccessStatusCode)
@@ -143,7 +143,7 @@ public sealed class DeviceCodeFlowService
         cts.CancelAfter(RequestTimeout);
 
         using var content = new StringContent(body, Encoding.UTF8, "application/json");
-        using var response = await _httpClient.PostAsync("https://app.devicelogin.example/auth/device/poll", content, cts.Token);
+        using var response = await _httpClient.PostAsync(ServerEndpoints.Resolve("https://app.devicelogin.example/auth/device/poll"), content, cts.Token);
 
         var json = await response.Content.ReadAsStringAsync(cts.Token);
 
