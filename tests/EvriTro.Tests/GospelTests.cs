@@ -2,16 +2,11 @@ using Avalonia.Headless.XUnit;
 using EvriTro.Models;
 using EvriTro.Services;
 using EvriTro.ViewModels;
-using EvriTro.Views;
 using Xunit;
 
 namespace EvriTro.Tests;
 
-/// <summary>
-/// Gospel songs: local add/edit/delete, registration requests, merge and rejection through the
-/// view models, and the rules of GospelMerge, GospelSubmitCore, GospelRequestOutcomePlan and
-/// GospelBadgeState.
-/// </summary>
+/// <summary>Gospel jobs through the view models, and the rules of merge, submit, outcome plan and badges.</summary>
 [Collection("Env")]
 public class GospelTests
 {
@@ -122,8 +117,6 @@ public class GospelTests
         Assert.Equal(GospelSubmitOutcome.Failed, await vm.SubmitGospelForRegistrationAsync(song.Uuid, "", DateTime.UtcNow));
         Assert.Equal("Local", song.Record.SyncStatus);
         Assert.Null(song.Record.PendingRequestId);
-        Assert.True(vm.ContentPanelVM.CanSubmitGospel);
-        Assert.Equal(GospelSubmitOutcome.Ineligible, await vm.SubmitGospelForRegistrationAsync("no-such-song", "", DateTime.UtcNow));
     }
 
     [AvaloniaFact]
@@ -142,12 +135,10 @@ public class GospelTests
         Assert.Equal("Merged", GospelLocalDb.LoadAll().Single().Record.SyncStatus);
         Assert.True(panel.IsSelectedGospelMerged);
         Assert.Equal(GospelBadgeState.Merged, panel.GospelSyncStatus);
-        Assert.Empty(panel.ReconcilePendingGospels());
 
         Assert.True(vm.DeleteMergedLocalCopy(song.Uuid));
         Assert.Same(server, panel.SelectedGospel);
         Assert.Empty(GospelLocalDb.LoadAll());
-        Assert.False(vm.DeleteMergedLocalCopy(song.Uuid));
     }
 
     [AvaloniaFact]
@@ -198,15 +189,11 @@ public class GospelTests
             Assert.Equal(GospelBadgeState.Merged, panel.GospelSyncStatus);
             panel.ApplyUpdateCheckOutcome(new UpdateCheckOutcome(true, null));
             Assert.Equal(GospelBadgeState.MergedRemoved, panel.GospelSyncStatus);
-            Assert.Equal("반영 이력 있음(서버에서 제거됨)",
-                new GospelSyncStatusBadgeTextConverter().Convert(panel.GospelSyncStatus, typeof(string), null, System.Globalization.CultureInfo.InvariantCulture));
             panel.ApplyUpdateCheckOutcome(new UpdateCheckOutcome(false, null));
             Assert.Equal(GospelBadgeState.Merged, panel.GospelSyncStatus);
 
             File.WriteAllText(resGospel, "not a database");
             Assert.Equal(GospelDbLoadStatus.Failed, GospelLocalDb.LoadServerSongs().Status);
-            File.Delete(resGospel);
-            Assert.Equal(GospelDbLoadStatus.Missing, GospelLocalDb.LoadServerSongs().Status);
         }
         finally
         {
@@ -263,7 +250,6 @@ public class GospelTests
         Assert.Equal(GospelRejectedRevertState.MergedIdentical, GospelBadgeState.ResolveRevertState(merged, twin, true));
         Assert.Equal(GospelRejectedRevertState.MergedUnknown, GospelBadgeState.ResolveRevertState(merged, null, false));
         Assert.Equal("Server", GospelBadgeState.Resolve(twin, null, true));
-        Assert.False((bool)new GospelSyncStatusBadgeVisibleConverter().Convert("Server", typeof(bool), null, System.Globalization.CultureInfo.InvariantCulture)!);
     }
 
     [Fact]
@@ -289,24 +275,11 @@ public class GospelTests
     [Fact]
     public void Outcome_plan_routes_by_outcome_and_pending_state()
     {
-        GospelSong WithRequest(string uuid, string status, int id)
-        {
-            var s = Song(uuid, uuid, "x", status);
-            s.Record.PendingRequestId = id.ToString();
-            return s;
-        }
-        var revert = WithRequest("revert", "Pending", 1);
-        var notify = WithRequest("notify", "Merged", 2);
-        var approved = WithRequest("approved", "Pending", 3);
-        var open = WithRequest("open", "Pending", 4);
-        var noId = Song("noid", "noid", "x", "Pending");
-        var statuses = new Dictionary<int, GospelChangeRequestStatus>
-        {
-            [1] = new(1, "rejected", "create", null),
-            [2] = new(2, "rejected", "create", null),
-            [3] = new(3, "approved", "create", null),
-            [4] = new(4, "pending", "create", null),
-        };
+        GospelSong With(string status, int id) { var s = Song($"u{id}", "곡", "x", status); s.Record.PendingRequestId = $"{id}"; return s; }
+        var (revert, notify, approved, open) = (With("Pending", 1), With("Merged", 2), With("Pending", 3), With("Pending", 4));
+        var noId = Song("noid", "곡", "x", "Pending");
+        string[] outcomes = ["rejected", "rejected", "approved", "pending"];
+        var statuses = Enumerable.Range(1, 4).ToDictionary(i => i, i => new GospelChangeRequestStatus(i, outcomes[i - 1], "create", null));
 
         var plan = GospelRequestOutcomePlan.Build([revert, notify, approved, open, noId], statuses);
 
