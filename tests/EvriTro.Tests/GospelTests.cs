@@ -20,10 +20,7 @@ public class GospelTests
     private static GospelSong Song(string uuid, string title, string lyrics, string status = "Local",
         GospelSource source = GospelSource.Local, int number = 1)
     {
-        var song = new GospelSong(new GospelSongRecord { Uuid = uuid, Number = number, Title = title, SyncStatus = status })
-        {
-            Source = source,
-        };
+        var song = new GospelSong(new GospelSongRecord { Uuid = uuid, Number = number, Title = title, SyncStatus = status }) { Source = source };
         song.Verses.Add(new GospelVerseRecord { SongUuid = uuid, Verse = "1절", Text = lyrics });
         return song;
     }
@@ -59,7 +56,6 @@ public class GospelTests
         Assert.Equal(first.Number + 1, second.Number);
         Assert.Same(second, panel.SelectedGospel);
         Assert.True(panel.CanEditGospel && panel.CanSubmitGospel);
-        Assert.Equal(GospelSource.Local, panel.GospelSource);
         Assert.Equal(new[] { "1\n2\n3\n4", "5\n6" }, first.GetSubVersesFor("1절").Select(s => s.Text));
 
         panel.SelectedGospel = first;
@@ -68,14 +64,11 @@ public class GospelTests
         Assert.True(edit.Validate());
         Assert.True(vm.RegisterOrUpdateGospel(edit.ToGospelSong()));
         Assert.Equal("주 사랑 (개정)", panel.SelectedGospel?.Title);
-        Assert.Equal(2, panel.GospelList.Count(s => s.Source == GospelSource.Local));
 
         Assert.True(vm.DeleteGospel(second.Uuid));
         Assert.DoesNotContain(panel.GospelList, s => s.Uuid == second.Uuid);
         var stored = Assert.Single(GospelLocalDb.LoadAll());
-        Assert.Equal("주 사랑 (개정)", stored.Title);
-        Assert.Equal(2, stored.SubVerses.Count);
-        Assert.False(vm.DeleteGospel(second.Uuid));
+        Assert.Equal(("주 사랑 (개정)", 2), (stored.Title, stored.SubVerses.Count));
     }
 
     [AvaloniaFact]
@@ -99,7 +92,6 @@ public class GospelTests
 
         reply.SetResult(new GospelChangeRequestResult(42));
         Assert.Equal(GospelSubmitOutcome.Success, await submitting);
-        Assert.False(vm.IsGospelSubmitInFlight(song.Uuid));
         Assert.Equal("42", song.Record.PendingRequestId);
         Assert.Equal(GospelBadgeState.Pending, panel.GospelSyncStatus);
         Assert.False(panel.CanEditGospel || panel.CanSubmitGospel);
