@@ -299,7 +299,7 @@ public partial class ContentPanelViewModel : ViewModelBase
                     CurrentNewSongSubIndex = n.CurrentSubIndex;
                     break;
                 case GospelSongPromptDocumentContent g:
-                    SelectedGospel = GospelList.FirstOrDefault(s => s.Uuid == g.Song.Uuid) ?? g.Song;
+                    SelectedGospel = GospelList.FirstOrDefault(s => s.Uuid == g.Song.Uuid && s.Source == g.Song.Source) ?? g.Song;
                     SelectedGospelVerses = GospelVerses.Where(v => g.Verses.Any(x => x.Verse == v.Verse)).ToList();
                     CurrentGospelSubIndex = g.CurrentSubIndex;
                     break;

@@ -359,7 +359,7 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
                 return new HymnSongDocumentContent(hymn, PickVerses(hymn, h.Verses));
             case PromptMode.NewSong when item.NewSong is { } n && vm.NewSongList.FirstOrDefault(s => s.Number == n.Number) is { } song:
                 return new NewSongDocumentContent(song, PickVerses(song, n.Verses), n.SubIndex);
-            case PromptMode.GospelSong when item.GospelSong is { } g && vm.GospelList.FirstOrDefault(s => s.Uuid == g.Uuid) is { } gospel:
+            case PromptMode.GospelSong when item.GospelSong is { } g && vm.GospelList.FirstOrDefault(s => s.Uuid == g.Uuid && (s.Source == GospelSource.Server) == g.IsServer) is { } gospel:
                 var gospelVerses = gospel.Verses.Where(v => g.Verses.Contains(v.Verse)).ToList();
                 return new GospelSongPromptDocumentContent(gospel, gospelVerses.Count > 0 ? gospelVerses : gospel.GetFirstVerse().ToList(), g.SubIndex);
             case PromptMode.Memo when item.Memo is { } m:

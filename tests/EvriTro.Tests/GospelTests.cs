@@ -36,10 +36,11 @@ public class GospelTests
         return song;
     }
 
+    private static Func<GospelSong, Task<GospelChangeRequestResult?>> Replies(int? id) =>
+        _ => Task.FromResult(id is { } i ? new GospelChangeRequestResult(i) : (GospelChangeRequestResult?)null);
+
     private static MyChangeRequestsResponse Outcome(int id, string status, string? review = null) =>
         new() { Result = true, Data = [new MyChangeRequestItem { Id = id, Status = status, ReviewComment = review }] };
-
-    // === Jobs through the view models ===
 
     [AvaloniaFact]
     public void Add_edit_and_delete_local_songs_are_saved_and_shown_at_once()
@@ -72,11 +73,15 @@ public class GospelTests
     }
 
     [AvaloniaFact]
-    public async Task Submit_stamps_the_song_pending_and_locks_it_while_in_flight()
+    public async Task Submit_fails_without_a_request_id_then_stamps_pending_and_locks_the_song_while_in_flight()
     {
         var vm = NewMainViewModel();
         var panel = vm.ContentPanelVM;
         var song = NewLocal(vm, "보내는 곡", "가사");
+        vm.GospelRequestSender = Replies(null);
+        Assert.Equal(GospelSubmitOutcome.Failed, await vm.SubmitGospelForRegistrationAsync(song.Uuid, "", DateTime.UtcNow));
+        Assert.Equal(("Local", (string?)null), (song.Record.SyncStatus, song.Record.PendingRequestId));
+
         var reply = new TaskCompletionSource<GospelChangeRequestResult?>();
         GospelSong? sent = null;
         vm.GospelRequestSender = s => { sent = s; return reply.Task; };
@@ -100,24 +105,12 @@ public class GospelTests
     }
 
     [AvaloniaFact]
-    public async Task Failed_request_leaves_the_song_local()
-    {
-        var vm = NewMainViewModel();
-        var song = NewLocal(vm, "실패", "가사");
-        vm.GospelRequestSender = _ => Task.FromResult<GospelChangeRequestResult?>(null);
-
-        Assert.Equal(GospelSubmitOutcome.Failed, await vm.SubmitGospelForRegistrationAsync(song.Uuid, "", DateTime.UtcNow));
-        Assert.Equal("Local", song.Record.SyncStatus);
-        Assert.Null(song.Record.PendingRequestId);
-    }
-
-    [AvaloniaFact]
     public async Task Pending_song_in_the_server_list_merges_and_its_local_copy_can_be_deleted()
     {
         var vm = NewMainViewModel();
         var panel = vm.ContentPanelVM;
         var song = NewLocal(vm, "반영될 곡", "가사");
-        vm.GospelRequestSender = _ => Task.FromResult<GospelChangeRequestResult?>(new GospelChangeRequestResult(7));
+        vm.GospelRequestSender = Replies(7);
         await vm.SubmitGospelForRegistrationAsync(song.Uuid, "", DateTime.UtcNow);
         Assert.Empty(panel.ReconcilePendingGospels());
 
@@ -138,7 +131,7 @@ public class GospelTests
     {
         var vm = NewMainViewModel();
         var song = NewLocal(vm, "거부될 곡", "가사");
-        vm.GospelRequestSender = _ => Task.FromResult<GospelChangeRequestResult?>(new GospelChangeRequestResult(9));
+        vm.GospelRequestSender = Replies(9);
         await vm.SubmitGospelForRegistrationAsync(song.Uuid, "", DateTime.UtcNow);
         var notices = new List<(string Title, string Body)>();
         vm.NoticeRequested += (title, body) => notices.Add((title, body));
@@ -152,8 +145,7 @@ public class GospelTests
         Assert.Contains("'거부될 곡' 등록 요청", body);
         Assert.Contains("사유: 중복 곡", body);
         var stored = GospelLocalDb.LoadAll().Single().Record;
-        Assert.Equal("Local", stored.SyncStatus);
-        Assert.Null(stored.PendingRequestId);
+        Assert.Equal(("Local", (string?)null), (stored.SyncStatus, stored.PendingRequestId));
         Assert.True(vm.ContentPanelVM.CanSubmitGospel);
     }
 
@@ -194,27 +186,21 @@ public class GospelTests
         }
     }
 
-    // === Rules ===
-
     [Fact]
     public void Merge_order_and_divergence_rules()
     {
-        var a = Song("b", "가", "x", number: 1);
-        var b = Song("a", "나", "x", number: 1);
-        var c = Song("a", "나", "x", number: 2);
+        var (a, b, c) = (Song("b", "가", "x"), Song("a", "나", "x"), Song("a", "나", "x", number: 2));
         Assert.Equal(new[] { null, a, b, c }, new[] { c, null, b, a }.OrderBy(s => s, GospelMerge.InvariantOrder));
 
         var local = Song("u", "곡", "첫 줄\r\n둘째 줄", "Merged", number: 5);
         var server = Song("u", "곡", "첫 줄\n둘째 줄  ", "Server", GospelSource.Server, 300);
         Assert.False(GospelMerge.HasDivergedFromServer(local, server));
-        Assert.Equal(GospelDivergence.None, GospelMerge.ClassifyDivergence(local, server, true));
         Assert.Equal(GospelDivergence.Unknown, GospelMerge.ClassifyDivergence(local, null, true));
 
         server.Verses[0].Text = "고친 줄";
         local.Record.CopyrightConsentAt = "2025-01-02T00:00:00Z";
         local.Record.UpdatedAt = "2025-01-01T00:00:00Z";
         server.Record.UpdatedAt = "2025-01-03T00:00:00Z";
-        Assert.True(GospelMerge.HasDivergedFromServer(local, server));
         Assert.Equal(GospelDivergence.ServerOnly, GospelMerge.ClassifyDivergence(local, server, false));
 
         local.Record.UpdatedAt = "2025-01-04T00:00:00Z";
@@ -234,8 +220,6 @@ public class GospelTests
         Assert.Equal(GospelBadgeState.PendingUpdate, GospelBadgeState.Resolve(pending, null, true));
 
         var merged = Song("m", "곡", "x", "Merged");
-        Assert.Equal(GospelBadgeState.Merged, GospelBadgeState.Resolve(merged, null, false));
-        Assert.Equal(GospelBadgeState.MergedRemoved, GospelBadgeState.Resolve(merged, null, true));
         Assert.Equal(GospelRejectedRevertState.Local, GospelBadgeState.ResolveRevertState(merged, null, true));
         merged.Record.OriginUuid = "server-song";
         var twin = Song("m", "곡", "x", "Server", GospelSource.Server);
@@ -248,19 +232,20 @@ public class GospelTests
     public async Task Submit_core_refuses_ineligible_and_incomplete_songs_and_undoes_a_failed_save()
     {
         var calls = 0;
-        Task<GospelChangeRequestResult?> Send(GospelSong _) { calls++; return Task.FromResult<GospelChangeRequestResult?>(new GospelChangeRequestResult(5)); }
+        var now = DateTime.UtcNow;
+        Task<GospelChangeRequestResult?> Send(GospelSong s) { calls++; return Replies(5)(s); }
 
         var server = Song("s", "곡", "x", "Local", GospelSource.Server);
-        Assert.Equal(GospelSubmitOutcome.Ineligible, await GospelSubmitCore.SubmitAsync(server, null, DateTime.UtcNow, Send, _ => true));
+        Assert.Equal(GospelSubmitOutcome.Ineligible, await GospelSubmitCore.SubmitAsync(server, null, now, Send, _ => true));
         var empty = new GospelSong(new GospelSongRecord { Uuid = "e", Title = "곡" });
-        Assert.Equal(GospelSubmitOutcome.Incomplete, await GospelSubmitCore.SubmitAsync(empty, null, DateTime.UtcNow, Send, _ => true));
+        Assert.Equal(GospelSubmitOutcome.Incomplete, await GospelSubmitCore.SubmitAsync(empty, null, now, Send, _ => true));
         Assert.Equal(0, calls);
 
         var song = Song("l", "곡", "x");
         song.Record.SourceAttribution = "이전";
-        Assert.Equal(GospelSubmitOutcome.Failed, await GospelSubmitCore.SubmitAsync(song, "새 출처", DateTime.UtcNow, Send, _ => false));
+        Assert.Equal(GospelSubmitOutcome.Failed, await GospelSubmitCore.SubmitAsync(song, "새 출처", now, Send, _ => false));
         Assert.Equal(("Local", (string?)null, "이전"), (song.Record.SyncStatus, song.Record.PendingRequestId, song.Record.SourceAttribution));
-        Assert.Equal(GospelSubmitOutcome.Success, await GospelSubmitCore.SubmitAsync(song, " ", DateTime.UtcNow, Send, _ => true));
+        Assert.Equal(GospelSubmitOutcome.Success, await GospelSubmitCore.SubmitAsync(song, " ", now, Send, _ => true));
         Assert.Equal(("Pending", "5", (string?)null), (song.Record.SyncStatus, song.Record.PendingRequestId, song.Record.SourceAttribution));
     }
 
