@@ -49,6 +49,12 @@ public partial class MainWindowViewModel
     {
         if (IsGospelSubmitInFlight(uuid) || ContentPanelVM.FindLocalGospel(uuid) is null) return false;
         if (!GospelLocalDb.Delete(uuid)) return false;
+        // Its documents go first, as RestoreDocuments drops them at the next start; otherwise they
+        // would keep showing the deleted song, or the active one would take the next selection.
+        foreach (var document in PromptSections.SelectMany(s => s.Items)
+                     .Where(d => d.Content is GospelSongPromptDocumentContent { Song: { Source: GospelSource.Local } song } && song.Uuid == uuid)
+                     .ToList())
+            DeleteDocument(document);
         ContentPanelVM.RemoveGospel(uuid);
         return true;
     }

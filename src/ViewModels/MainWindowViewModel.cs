@@ -55,6 +55,8 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
         ContentPanelVM.PropertyChanged += OnContentPanelPropertyChanged;
         AppServices.Auth.StateChanged += OnAuthStateChanged;
         AppServices.Profiles.ActiveChanged += OnProfileActiveChanged;
+        // A rename of the active profile changes the subtitle too.
+        AppServices.Profiles.ProfilesChanged += OnProfileActiveChanged;
 
         // Leftovers of an interrupted update are settled before the server is asked.
         DatabaseUpdater.MigrateLegacyPendingUpdates();
@@ -233,17 +235,18 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
     }
 
     /// <summary>
-    /// The selection of the content panel changes the active document of the same mode, so the
-    /// prompt window follows. Bible verses also go to the clipboard while auto copy is on.
+    /// The selection of the content panel changes the document it shows (the section's selected
+    /// one, else the active one of the same mode); when that is the active document the prompt
+    /// window follows. Bible verses also go to the clipboard while auto copy is on.
     /// </summary>
     private void OnContentChanged(PromptDocumentContent content)
     {
         if (content is BiblePromptDocumentContent bible && AppServices.Settings.AutoCopyToClipboard)
             ClipboardTextRequested?.Invoke(bible.BuildDescription());
 
-        if (ActiveDocument is { } active && active.Mode == content.Mode)
+        if ((SectionOf(content.Mode).SelectedItem ?? ActiveDocument) is { } shown && shown.Mode == content.Mode)
         {
-            active.Content = content;
+            shown.Content = content;
             SaveDocuments(immediate: false);
         }
     }
@@ -477,6 +480,7 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
         ContentPanelVM.PropertyChanged -= OnContentPanelPropertyChanged;
         AppServices.Auth.StateChanged -= OnAuthStateChanged;
         AppServices.Profiles.ActiveChanged -= OnProfileActiveChanged;
+        AppServices.Profiles.ProfilesChanged -= OnProfileActiveChanged;
         _updater.Dispose();
     }
 }

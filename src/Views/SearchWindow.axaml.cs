@@ -644,10 +644,8 @@ public partial class SearchWindow : Window
             return;
         }
 
-        if (!fluent.Palettes.TryGetValue(variant, out var palette))
-        {
-            return;
-        }
+        // App.axaml declares no palette, so the accent then comes from the theme's own resources.
+        IResourceNode palette = fluent.Palettes.TryGetValue(variant, out var declared) ? declared : app;
 
         if (!app.TryGetResource("TextControlForeground", variant, out var resource))
         {
