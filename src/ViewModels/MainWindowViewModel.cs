@@ -235,16 +235,16 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
     }
 
     /// <summary>
-    /// The selection of the content panel changes the document it shows (the section's selected
-    /// one, else the active one of the same mode); when that is the active document the prompt
-    /// window follows. Bible verses also go to the clipboard while auto copy is on.
+    /// The selection of the content panel changes the document it shows, the section's selected
+    /// one (not another document of the mode that happens to be active); when that is the active
+    /// document the prompt window follows. Bible verses also go to the clipboard while auto copy is on.
     /// </summary>
     private void OnContentChanged(PromptDocumentContent content)
     {
         if (content is BiblePromptDocumentContent bible && AppServices.Settings.AutoCopyToClipboard)
             ClipboardTextRequested?.Invoke(bible.BuildDescription());
 
-        if ((SectionOf(content.Mode).SelectedItem ?? ActiveDocument) is { } shown && shown.Mode == content.Mode)
+        if (SectionOf(content.Mode).SelectedItem is { } shown)
         {
             shown.Content = content;
             SaveDocuments(immediate: false);

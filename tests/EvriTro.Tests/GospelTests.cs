@@ -66,8 +66,12 @@ public class GospelTests
         Assert.True(vm.RegisterOrUpdateGospel(edit.ToGospelSong()));
         Assert.Equal("주 사랑 (개정)", panel.SelectedGospel?.Title);
 
+        panel.SelectedGospel = second;
+        vm.CreateDocument(PromptMode.GospelSong);
         Assert.True(vm.DeleteGospel(second.Uuid));
         Assert.DoesNotContain(panel.GospelList, s => s.Uuid == second.Uuid);
+        // Its document goes too, not rewritten to the song selected next.
+        Assert.Empty(vm.PromptSections.Single(s => s.Mode == PromptMode.GospelSong).Items);
         var stored = Assert.Single(GospelLocalDb.LoadAll());
         Assert.Equal(("주 사랑 (개정)", 2), (stored.Title, stored.SubVerses.Count));
     }

@@ -124,6 +124,28 @@ public class PromptDocumentTests
     }
 
     [AvaloniaFact]
+    public void Editing_a_selected_memo_changes_it_and_leaves_the_active_one()
+    {
+        var vm = NewMainViewModel();
+        var memos = vm.PromptSections.Single(s => s.Mode == PromptMode.Memo);
+        memos.AddMemoCommand.Execute(null);
+        vm.ContentPanelVM.Memo = "첫째";
+        memos.AddMemoCommand.Execute(null);
+        vm.ContentPanelVM.Memo = "둘째";
+
+        memos.SelectedItem = memos.Items[0];
+        vm.ContentPanelVM.Memo = "첫째 수정";
+
+        Assert.Equal("첫째 수정", Assert.IsType<MemoPromptDocumentContent>(memos.Items[0].Content).Text);
+        Assert.Equal("둘째", Assert.IsType<MemoPromptDocumentContent>(Shown(vm)).Text);
+
+        // Once the selected memo is deleted, the text left in the box goes to no other memo.
+        memos.Items[0].RemoveCommand.Execute(null);
+        vm.ContentPanelVM.Memo = "지운 뒤";
+        Assert.Equal("둘째", Assert.IsType<MemoPromptDocumentContent>(Shown(vm)).Text);
+    }
+
+    [AvaloniaFact]
     public void Deleting_or_clearing_the_active_document_empties_the_prompt()
     {
         var vm = NewMainViewModel();
@@ -156,6 +178,9 @@ public class PromptDocumentTests
         Assert.Equal(hymn.Verses[1], Assert.IsType<HymnSongDocumentContent>(Shown(vm)).Verses.Single());
         Assert.True(panel.SelectVerseByNumber(0));
         Assert.True(Assert.IsType<HymnSongDocumentContent>(Shown(vm)).Verses.Single().IsChorus);
+        // A number picks the verse of that label, not the row: the chorus row doesn't shift it.
+        Assert.True(panel.SelectVerseByNumber(2));
+        Assert.Equal("2절", Assert.IsType<HymnSongDocumentContent>(Shown(vm)).Verses.Single().Verse);
         Assert.False(panel.SelectVerseByNumber(99));
 
         var index = hymns.IndexOf(hymn);

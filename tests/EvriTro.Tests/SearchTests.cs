@@ -159,6 +159,15 @@ public class SearchTests
     }
 
     [AvaloniaFact]
+    public void Word_match_text_takes_the_theme_foreground()
+    {
+        // App.axaml declares no palette; the brush must still follow the theme, not stay white.
+        var window = Open(PromptMode.Bible);
+        Assert.True(Application.Current!.TryGetResource("TextControlForeground", Application.Current.ActualThemeVariant, out var brush));
+        Assert.Equal(((Avalonia.Media.ISolidColorBrush)brush!).Color, window.ForegroundBrush.Color);
+    }
+
+    [AvaloniaFact]
     public void Enter_takes_the_first_result_of_its_mode()
     {
         var bible = Open(PromptMode.Bible);
