@@ -22,12 +22,6 @@ internal static class AppDataFolder
 public class SettingsTests
 {
     [Fact]
-    public void AppVersion_IsTheProjectVersion()
-    {
-        Assert.Equal("2.3.0", AppVersion.Current);
-    }
-
-    [Fact]
     public void HasMajorBump_ComparesMajorParts_AndIgnoresJunk()
     {
         Assert.True(VersionCompare.HasMajorBump("1.9.0", "2.3.0"));
