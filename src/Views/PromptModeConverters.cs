@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using EvriTro.ViewModels;
 
@@ -12,7 +13,7 @@ public sealed class PromptModeIsMemoConverter : IValueConverter
         value is PromptMode.Memo;
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }
 
 /// <summary>True when the bound <see cref="PromptMode"/> is GospelSong.</summary>
@@ -22,5 +23,5 @@ public sealed class PromptModeIsGospelSongConverter : IValueConverter
         value is PromptMode.GospelSong;
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        throw new NotSupportedException();
+        BindingOperations.DoNothing;
 }
