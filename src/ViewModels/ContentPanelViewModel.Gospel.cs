@@ -142,7 +142,8 @@ public partial class ContentPanelViewModel
 
     /// <summary>
     /// Puts the local song in place of the local song with its uuid, or adds it after the other
-    /// local songs. The selection follows it when it was selected, and a new song is selected.
+    /// local songs. The selection follows it when it was selected, and a new song is selected;
+    /// neither rewrites the documents.
     /// </summary>
     internal void ReplaceGospel(GospelSong song)
     {
@@ -161,7 +162,7 @@ public partial class ContentPanelViewModel
         {
             // The setter ignores the same instance, so an edit in place still rebuilds the grid.
             if (ReferenceEquals(SelectedGospel, song)) SelectedGospel = null;
-            SelectedGospel = song;
+            SelectGospelKeepingDocuments(song);
         }
         else
         {
@@ -171,7 +172,7 @@ public partial class ContentPanelViewModel
 
     /// <summary>
     /// Removes the local song with this uuid. When it was selected, its server twin (same uuid) is
-    /// selected, otherwise the song that took its place.
+    /// selected, otherwise the song that took its place; neither rewrites the documents.
     /// </summary>
     internal void RemoveGospel(string uuid)
     {
@@ -185,8 +186,22 @@ public partial class ContentPanelViewModel
             return;
         }
 
-        SelectedGospel = GospelList.FirstOrDefault(s => s.Source == Models.GospelSource.Server && s.Uuid == uuid)
-                         ?? (GospelList.Count == 0 ? null : GospelList[Math.Min(index, GospelList.Count - 1)]);
+        SelectGospelKeepingDocuments(GospelList.FirstOrDefault(s => s.Source == Models.GospelSource.Server && s.Uuid == uuid)
+                         ?? (GospelList.Count == 0 ? null : GospelList[Math.Min(index, GospelList.Count - 1)]));
+    }
+
+    /// <summary>Selects a song without writing it into the section's selected document.</summary>
+    private void SelectGospelKeepingDocuments(GospelSong? song)
+    {
+        _isShowingDocument = true;
+        try
+        {
+            SelectedGospel = song;
+        }
+        finally
+        {
+            _isShowingDocument = false;
+        }
     }
 
     private int IndexOfLocalGospel(string uuid)

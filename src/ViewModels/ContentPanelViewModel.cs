@@ -250,6 +250,15 @@ public partial class ContentPanelViewModel : ViewModelBase
 
     // === Memo ===
 
+    private bool _isMemoOpen;
+
+    /// <summary>A memo document is selected, so the memo editor has one to edit.</summary>
+    public bool IsMemoOpen
+    {
+        get => _isMemoOpen;
+        set => this.RaiseAndSetIfChanged(ref _isMemoOpen, value);
+    }
+
     public string Memo
     {
         get => _memo;

@@ -47,6 +47,7 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
         };
         foreach (var section in PromptSections)
             section.Expanded += OnSectionExpanded;
+        SectionOf(PromptMode.Memo).PropertyChanged += OnMemoSectionPropertyChanged;
         PromptSections[0].IsExpanded = true;
 
         RestoreDocuments();
@@ -122,6 +123,17 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
         return true;
     }
 
+    /// <summary>
+    /// The memo editor edits the memo section's selected document; with none (deleted, cleared or
+    /// not chosen yet) it is emptied and closed until + 새 메모 or a memo is selected.
+    /// </summary>
+    private void OnMemoSectionPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(PromptSectionViewModel.SelectedItem)) return;
+        ContentPanelVM.IsMemoOpen = SectionOf(PromptMode.Memo).SelectedItem != null;
+        if (!ContentPanelVM.IsMemoOpen) ContentPanelVM.Memo = string.Empty;
+    }
+
     private void OnSectionExpanded(PromptSectionViewModel expanded)
     {
         foreach (var section in PromptSections)
@@ -149,10 +161,12 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
 
     /// <summary>
     /// A search result becomes a document at the bottom of its section; the same result again
-    /// re-activates the document that already has it.
+    /// re-activates the document that already has it. Bible verses go to the clipboard while auto
+    /// copy is on, as when stepping.
     /// </summary>
     public void AddOrActivateDocument(PromptDocumentContent content)
     {
+        CopyIfAutoCopy(content);
         var section = SectionOf(content.Mode);
         var key = PromptDocumentKeyFactory.FromContent(content);
         var document = key is null ? null : section.Items.FirstOrDefault(i => Equals(i.Key, key));
@@ -241,14 +255,19 @@ public partial class MainWindowViewModel : ViewModelBase, IPromptDocumentCoordin
     /// </summary>
     private void OnContentChanged(PromptDocumentContent content)
     {
-        if (content is BiblePromptDocumentContent bible && AppServices.Settings.AutoCopyToClipboard)
-            ClipboardTextRequested?.Invoke(bible.BuildDescription());
+        CopyIfAutoCopy(content);
 
         if (SectionOf(content.Mode).SelectedItem is { } shown)
         {
             shown.Content = content;
             SaveDocuments(immediate: false);
         }
+    }
+
+    private void CopyIfAutoCopy(PromptDocumentContent content)
+    {
+        if (content is BiblePromptDocumentContent bible && AppServices.Settings.AutoCopyToClipboard)
+            ClipboardTextRequested?.Invoke(bible.BuildDescription());
     }
 
     // === Persistence ===

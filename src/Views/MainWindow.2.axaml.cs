@@ -142,7 +142,7 @@ namespace EvriTro.Views
 
         private async void ClearDocuments_OnClick(object? sender, RoutedEventArgs e)
         {
-            if (!await ShowConfirmDialog("모든 문서 삭제", "모든 문서를 삭제합니다. 되돌릴 수 없습니다. 계속할까요?"))
+            if (!await ConfirmDialog.ShowAsync(this, "모든 문서 삭제", "모든 문서를 삭제합니다. 되돌릴 수 없습니다. 계속할까요?"))
             {
                 return;
             }

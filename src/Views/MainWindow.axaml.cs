@@ -188,7 +188,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
     {
         try
         {
-            var confirmed = await ShowConfirmDialog(
+            var confirmed = await ConfirmDialog.ShowAsync(this,
                 "로컬 사본 삭제",
                 $"'{title}'은(는) 서버 복음성가에 반영되었습니다. 로컬 사본을 삭제할까요? (서버 곡은 그대로 유지됩니다.)");
             if (confirmed && !ViewModel.DeleteMergedLocalCopy(uuid))
@@ -666,7 +666,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
                 return;
             }
 
-            var confirmed = await ShowConfirmDialog(
+            var confirmed = await ConfirmDialog.ShowAsync(this,
                 "복음성가 삭제",
                 $"'{current.Title}' 복음성가를 삭제합니다. 되돌릴 수 없습니다. 계속할까요?");
             if (!confirmed) return;

@@ -67,6 +67,8 @@ public partial class SearchWindow : Window
     {
         InitializeComponent();
         HanjaKeyHintBehavior.Wire(SearchBox);
+        // The list marks Enter handled itself, so the handler asks for handled events too.
+        SearchList.AddHandler(KeyDownEvent, ListBox_OnKeyDown, RoutingStrategies.Bubble, handledEventsToo: true);
 
         Loaded += (_, _) =>
         {
