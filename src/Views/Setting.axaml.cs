@@ -6,6 +6,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Threading;
 using EvriTro.Services;
 using EvriTro.ViewModels;
 using ReactiveUI;
@@ -77,6 +78,13 @@ public partial class Setting : LayoutSerializedWindow
         {
             Log.Error(ex, "프로파일 삭제 실패");
         }
+    }
+
+    /// <summary>A blank name is not applied (ActiveName); the box shows the kept name again.</summary>
+    private void NameBox_OnTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (sender is TextBox box && string.IsNullOrWhiteSpace(box.Text))
+            Dispatcher.UIThread.Post(() => box.Text = _viewModel.ActiveName);
     }
 
     private void Close_OnClick(object? sender, RoutedEventArgs e) => Close();

@@ -1,6 +1,7 @@
 using EvriTro.Services;
 using EvriTro.Settings;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 
 namespace EvriTro.Tests;
 
@@ -129,6 +130,24 @@ public class ProfileTests
         Assert.True(raised);
         Assert.Equal("저녁 예배", vm.SubtitleText);
         vm.Cleanup();
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void SettingWindow_ABlankRenameKeepsTheNameAndShowsItAgain()
+    {
+        TestEnvironment.StartApp();
+        var window = new EvriTro.Views.Setting();
+        window.Show();
+        var nameBox = window.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>()
+            .First(t => t.PlaceholderText == "프로파일 이름");
+        var kept = AppServices.Profiles.Active.Name;
+
+        nameBox.Text = "";
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(kept, AppServices.Profiles.Active.Name);
+        Assert.Equal(kept, nameBox.Text);
+        window.Close();
     }
 
     [Fact]
