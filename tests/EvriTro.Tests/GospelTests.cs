@@ -77,6 +77,22 @@ public class GospelTests
     }
 
     [AvaloniaFact]
+    public void Saving_or_deleting_another_local_song_leaves_the_open_document()
+    {
+        var vm = NewMainViewModel();
+        var shown = NewLocal(vm, "주님의 날개 아래", "첫 줄");
+        vm.CreateDocument(PromptMode.GospelSong);
+        var document = vm.ActiveDocument!;
+
+        var added = NewLocal(vm, "은혜의 강가로", "새 줄");
+        Assert.Same(added, vm.ContentPanelVM.SelectedGospel);
+        Assert.True(vm.DeleteGospel(added.Uuid));
+
+        Assert.Equal(shown.Uuid, Assert.IsType<GospelSongPromptDocumentContent>(document.Content).Song.Uuid);
+        Assert.Same(document, vm.PromptWindowViewModel.ActiveDocument);
+    }
+
+    [AvaloniaFact]
     public async Task Submit_fails_without_a_request_id_then_stamps_pending_and_locks_the_song_while_in_flight()
     {
         var vm = NewMainViewModel();

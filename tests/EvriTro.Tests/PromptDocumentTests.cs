@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using EvriTro.Models;
+using EvriTro.Services;
 using EvriTro.ViewModels;
 using EvriTro.Views;
 
@@ -139,10 +140,30 @@ public class PromptDocumentTests
         Assert.Equal("첫째 수정", Assert.IsType<MemoPromptDocumentContent>(memos.Items[0].Content).Text);
         Assert.Equal("둘째", Assert.IsType<MemoPromptDocumentContent>(Shown(vm)).Text);
 
-        // Once the selected memo is deleted, the text left in the box goes to no other memo.
+        // Once the selected memo is deleted, the editor is emptied and closed; nothing goes to another memo.
         memos.Items[0].RemoveCommand.Execute(null);
+        Assert.Equal((false, ""), (vm.ContentPanelVM.IsMemoOpen, vm.ContentPanelVM.Memo));
         vm.ContentPanelVM.Memo = "지운 뒤";
         Assert.Equal("둘째", Assert.IsType<MemoPromptDocumentContent>(Shown(vm)).Text);
+        memos.SelectedItem = memos.Items[0];
+        Assert.Equal((true, "둘째"), (vm.ContentPanelVM.IsMemoOpen, vm.ContentPanelVM.Memo));
+        vm.ClearAllDocuments();
+        Assert.Equal((false, ""), (vm.ContentPanelVM.IsMemoOpen, vm.ContentPanelVM.Memo));
+    }
+
+    [AvaloniaFact]
+    public void Auto_copy_puts_a_picked_verse_on_the_clipboard_only_while_on()
+    {
+        var vm = NewMainViewModel();
+        var copied = new List<string>();
+        vm.ClipboardTextRequested += copied.Add;
+        var first = new BiblePromptDocumentContent(new[] { vm.ContentPanelVM.Bible[0] });
+
+        vm.AddOrActivateDocument(first);
+        Assert.Empty(copied);
+        AppServices.Settings.AutoCopyToClipboard = true;
+        vm.AddOrActivateDocument(new BiblePromptDocumentContent(new[] { vm.ContentPanelVM.Bible[2] }));
+        Assert.Equal(new BiblePromptDocumentContent(new[] { vm.ContentPanelVM.Bible[2] }).BuildDescription(), Assert.Single(copied));
     }
 
     [AvaloniaFact]

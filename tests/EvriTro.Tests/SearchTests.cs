@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -191,6 +192,20 @@ public class SearchTests
         Search(gospel, "은혜");
         PressEnter(gospel);
         Assert.Equal("g15", gospelSong!.Song.Uuid);
+    }
+
+    [AvaloniaFact]
+    public void Enter_in_the_list_takes_the_highlighted_result()
+    {
+        var window = Open(PromptMode.Bible);
+        Bible? chosen = null;
+        window.OnSelectBible += b => chosen = b;
+        var results = Search(window, "창 1");
+        window.SearchList.SelectedIndex = 1;
+        window.SearchList.ContainerFromIndex(1)!.Focus();
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(results[1], chosen);
     }
 
     [Fact]
