@@ -42,6 +42,7 @@ sealed class Program
             !SingleInstanceGuard.TryAcquire(singleInstance, startup.IsRestartHandoff, onError: WriteStartupError))
             return;
 
+        Serilog.Core.Logger? rootLogger = null;
         try
         {
             var hostname = Dns.GetHostName();
@@ -50,7 +51,7 @@ sealed class Program
             // 1024*1024*1024 = 1,073,741,824 bytes, and once the cap is reached writing stops
             // until the next day's file. At most 31 files are kept, in a path relative to the
             // working directory.
-            Log.Logger = new LoggerConfiguration()
+            Log.Logger = rootLogger = new LoggerConfiguration()
                 .Enrich.WithProperty("Hostname", hostname)
                 .Enrich.WithProperty("Version", Assembly.GetExecutingAssembly().GetName().Version)
                 .MinimumLevel.Debug()
@@ -94,7 +95,9 @@ sealed class Program
             // Reached only after WaitOne has granted ownership, including in the abandoned case.
             // Release must run on this same thread, and the using disposes the mutex afterwards.
             singleInstance.ReleaseMutex();
-            // Flushes buffered events, including those batched for Seq, before exit.
+            // Flushes buffered events, including those batched for Seq, before exit. Log.Logger may
+            // by now be the ip lookup's child logger, which owns no sinks, so the root is put back.
+            if (rootLogger != null) Log.Logger = rootLogger;
             Log.CloseAndFlush();
         }
     }

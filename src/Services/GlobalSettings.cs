@@ -73,9 +73,9 @@ internal sealed class GlobalSettings : IGlobalSettings
             snapshot ??= new AppSettings();
 
             // 이번 세션에서 Set 한 property만 스냅샷에 반영 — 다른 프로세스가 바꾼 값을
-            // 의도치 않게 덮어쓰지 않도록.
-            if (_autoCopyChanged) snapshot.AutoCopyToClipboard = AutoCopyToClipboard;
-            if (_lastSeenVersionChanged) snapshot.LastSeenVersion = LastSeenVersion;
+            // 의도치 않게 덮어쓰지 않도록. 파일을 읽지 못했으면 메모리 값 전부를 씀.
+            if (_autoCopyChanged || gracefulRecover) snapshot.AutoCopyToClipboard = AutoCopyToClipboard;
+            if (_lastSeenVersionChanged || gracefulRecover) snapshot.LastSeenVersion = LastSeenVersion;
             Utility.SaveAppSettings(snapshot);
         }
         catch (Exception ex)

@@ -50,10 +50,17 @@ public sealed record BiblePromptDocumentContent(IReadOnlyList<Bible> Verses) : P
     /// <summary>묶어 만든 의미 단위.</summary>
     public IReadOnlyList<BiblePromptSegment> Segments => _segments ??= BuildSegments();
     /// <summary>
-    /// Built lazily on first access and cached, so Verses is expected to stay the same for the life
-    /// of this instance.
+    /// Built lazily on first access and cached. A copy (a with-expression) starts without it, and
+    /// equality leaves it out.
     /// </summary>
     private IReadOnlyList<BiblePromptSegment>? _segments;
+
+    private BiblePromptDocumentContent(BiblePromptDocumentContent original) : base(original) => Verses = original.Verses;
+
+    public bool Equals(BiblePromptDocumentContent? other) =>
+        ReferenceEquals(this, other) || other is not null && base.Equals(other) && Equals(Verses, other.Verses);
+
+    public override int GetHashCode() => HashCode.Combine(base.GetHashCode(), Verses);
 
     public override string BuildDescription() => string.Join("\n\n", Verses.Select(v => v.ToString()));
 

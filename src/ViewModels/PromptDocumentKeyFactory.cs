@@ -68,7 +68,7 @@ public static class PromptDocumentKeyFactory
         if (song is null) return null;
         if (!includeVerses) return new NewSongKey(song.Number);
         var selected = verses?.Select(ParseVerseNumber).Where(v => v > 0).ToList() ?? new List<int>();
-        return selected.Count == 0 ? new NewSongKey(song.Number) : new HymnVersesKey(song.Number, selected);
+        return selected.Count == 0 ? new NewSongKey(song.Number) : new NewSongVersesKey(new HymnVersesKey(song.Number, selected));
     }
 
     private static int ParseVerseNumber(VerseRecord verse)

@@ -39,3 +39,8 @@ public sealed record HymnVersesKey(int Number, List<int> Verses) : IPromptKey
         return hash.ToHashCode();
     }
 }
+
+/// <summary>
+/// A new song with chosen verses. Its own type, so it never equals the hymn of the same number.
+/// </summary>
+public sealed record NewSongVersesKey(HymnVersesKey Verses) : IPromptKey;

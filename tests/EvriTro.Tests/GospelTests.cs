@@ -10,12 +10,7 @@ namespace EvriTro.Tests;
 [Collection("Env")]
 public class GospelTests
 {
-    private static MainWindowViewModel NewMainViewModel()
-    {
-        TestEnvironment.EnsureDatabases();
-        TestEnvironment.StartApp();
-        return new MainWindowViewModel();
-    }
+    private static MainWindowViewModel NewMainViewModel() => TestEnvironment.NewMainViewModel();
 
     private static GospelSong Song(string uuid, string title, string lyrics, string status = "Local",
         GospelSource source = GospelSource.Local, int number = 1)

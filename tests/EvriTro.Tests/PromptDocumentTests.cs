@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using EvriTro.Models;
 using EvriTro.Services;
 using EvriTro.ViewModels;
 using EvriTro.Views;
+using EvriTro.Views.Behaviors;
 
 namespace EvriTro.Tests;
 
@@ -14,12 +16,7 @@ namespace EvriTro.Tests;
 [Collection("Env")]
 public class PromptDocumentTests
 {
-    private static MainWindowViewModel NewMainViewModel()
-    {
-        TestEnvironment.EnsureDatabases();
-        TestEnvironment.StartApp();
-        return new MainWindowViewModel();
-    }
+    private static MainWindowViewModel NewMainViewModel() => TestEnvironment.NewMainViewModel();
 
     private static PromptDocumentContent? Shown(MainWindowViewModel vm) =>
         vm.PromptWindowViewModel.ActiveDocument?.Content;
@@ -42,6 +39,10 @@ public class PromptDocumentTests
         var next = vm.ContentPanelVM.Bible[1];
         vm.ContentPanelVM.SelectedBible = new List<Bible> { next };
         Assert.Equal(next.Text, Assert.IsType<BiblePromptDocumentContent>(Shown(vm)).Verses.Single().Text);
+
+        var content = new BiblePromptDocumentContent(new[] { verse });
+        Assert.Same(verse, content.Segments.Single().Verses.Single());
+        Assert.Same(next, (content with { Verses = new[] { next } }).Segments.Single().Verses.Single());
     }
 
     [AvaloniaFact]
@@ -58,6 +59,24 @@ public class PromptDocumentTests
         Assert.Equal(hymn.Verses[1], Assert.IsType<HymnSongDocumentContent>(Shown(vm)).Verses.Single());
         Assert.True(vm.PromptSections.Single(s => s.Mode == PromptMode.Hymn).IsExpanded);
         Assert.False(vm.PromptSections.Single(s => s.Mode == PromptMode.Bible).IsExpanded);
+    }
+
+    [AvaloniaFact]
+    public void A_section_expander_attached_again_still_collapses_with_its_group()
+    {
+        Expander first = new() { IsExpanded = true }, second = new();
+        ExpanderGroupBehavior.SetGroup(first, "Reattached");
+        ExpanderGroupBehavior.SetGroup(second, "Reattached");
+        var panel = new StackPanel { Children = { first, second } };
+        new Window { Content = panel }.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        panel.Children.Remove(first);
+        panel.Children.Insert(0, first);
+        second.IsExpanded = true;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(first.IsExpanded);
     }
 
     [AvaloniaFact]

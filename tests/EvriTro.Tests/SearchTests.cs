@@ -217,6 +217,9 @@ public class SearchTests
             PromptDocumentKeyFactory.FromHymnSelection(MakeSong(21, "갈보리", "a", "b"), song.Verses.ToList(), includeVerses: true));
         Assert.NotEqual<IPromptKey?>(new HymnVersesKey(21, [1, 2]), new HymnVersesKey(21, [1]));
         Assert.NotEqual<IPromptKey?>(new HymnKey(21), new NewSongKey(21));
+        Assert.NotEqual(
+            PromptDocumentKeyFactory.FromHymnSelection(song, song.Verses, includeVerses: true),
+            PromptDocumentKeyFactory.FromNewSongSelection(song, song.Verses, includeVerses: true));
         Assert.Equal(
             PromptDocumentKeyFactory.FromBibleVerses([Verses[0]]),
             PromptDocumentKeyFactory.FromBibleVerses([Verse(Book.Genesis, 1, 1, "")]));

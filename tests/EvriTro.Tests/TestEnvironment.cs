@@ -1,6 +1,7 @@
 using EvriTro.Models;
 using EvriTro.Services;
 using EvriTro.Settings;
+using EvriTro.ViewModels;
 
 namespace EvriTro.Tests;
 
@@ -23,6 +24,20 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
         Environment.SetEnvironmentVariable(ServerEndpoints.BaseUrlVariable, "http://127.0.0.1:1");
         AppServices.Initialize(new WindowLayouts());
+    }
+
+    private static MainWindowViewModel? _lastViewModel;
+
+    /// <summary>
+    /// A main view model over fresh services. The previous test's one is cleaned up first, so its
+    /// delayed document save can't land in this test's folder.
+    /// </summary>
+    public static MainWindowViewModel NewMainViewModel()
+    {
+        _lastViewModel?.Cleanup();
+        EnsureDatabases();
+        StartApp();
+        return _lastViewModel = new MainWindowViewModel();
     }
 
     /// <summary>

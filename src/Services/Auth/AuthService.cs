@@ -250,10 +250,8 @@ public sealed class AuthService : IAuthService
         if (_tokenStore.Clear())
             Log.Error("Failed to persist auth token; cleared stale state (auto-login lost for this restart).");
         else
-        {
             Log.Error("Failed to persist auth token AND clear stale state; a previous session may be restored on the next launch.");
-            SessionPersistenceFailed?.Invoke(this, EventArgs.Empty);
-        }
+        SessionPersistenceFailed?.Invoke(this, EventArgs.Empty);
     }
 
     private void SetSession(AuthSession session)

@@ -134,6 +134,17 @@ public static class ExpanderGroupBehavior
         if (string.IsNullOrEmpty(group)) return;
 
         UnregisterExpander(expander, group);
+        // Attached again later (a tab switched back, a container reused), it rejoins its group.
+        expander.AttachedToVisualTree += ExpanderOnAttached;
     }
 
+    private static void ExpanderOnAttached(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is not Expander expander) return;
+        expander.AttachedToVisualTree -= ExpanderOnAttached;
+
+        var group = expander.GetValue(GroupProperty);
+        if (!string.IsNullOrEmpty(group))
+            RegisterExpander(expander, group);
+    }
 }
