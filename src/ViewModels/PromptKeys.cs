@@ -43,4 +43,4 @@ public sealed record HymnVersesKey(int Number, List<int> Verses) : IPromptKey
 /// <summary>
 /// A new song with chosen verses. Its own type, so it never equals the hymn of the same number.
 /// </summary>
-public sealed record NewSongVersesKey(HymnVersesKey Verses) : IPromptKey;
+public sealed record NewSongVersesKey(HymnVersesKey Selection) : IPromptKey;

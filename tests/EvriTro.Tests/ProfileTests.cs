@@ -120,16 +120,13 @@ public class ProfileTests
     [Avalonia.Headless.XUnit.AvaloniaFact]
     public void TitleSubtitle_FollowsARenameOfTheActiveProfile()
     {
-        TestEnvironment.EnsureDatabases();
-        TestEnvironment.StartApp();
-        var vm = new EvriTro.ViewModels.MainWindowViewModel();
+        var vm = TestEnvironment.NewMainViewModel();
         var raised = false;
         vm.PropertyChanged += (_, e) => raised |= e.PropertyName == nameof(vm.SubtitleText);
 
         AppServices.Profiles.RenameProfile(AppServices.Profiles.ActiveId, "저녁 예배");
         Assert.True(raised);
         Assert.Equal("저녁 예배", vm.SubtitleText);
-        vm.Cleanup();
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
