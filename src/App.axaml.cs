@@ -54,7 +54,7 @@ public partial class App : Application
         return new ProfileSet { ActiveId = profile.Id, Items = { profile } };
     }
 
-    // settings.json(전역 값: 자동 복사·마지막 버전) 복원. 파일이 없으면 기본값을 그대로 쓴다.
+    // AppSettings.json(전역 값: 자동 복사·마지막 버전) 복원. 파일이 없으면 기본값을 그대로 쓴다.
     //
     // 파일은 있는데 읽기에 실패하면 손상이다. 백업을 시도하고, 백업마저 실패하면
     // 원본을 기본값으로 덮어쓰지 않도록 저장을 막는다.
@@ -64,7 +64,7 @@ public partial class App : Application
         if (!File.Exists(path))
             return;
 
-        var app = Utility.TryLoadAppSettings(out var isReadFailed);
+        var appSettings = Utility.TryLoadAppSettings(out var isReadFailed);
 
         if (isReadFailed)
         {
@@ -76,7 +76,7 @@ public partial class App : Application
         }
 
         // A null result without a read failure also blocks saving.
-        if (app is null)
+        if (appSettings is null)
         {
             AppServices.SetCanSafelyPersistAppSettings(false);
             return;
@@ -85,13 +85,13 @@ public partial class App : Application
         // 보존하는 필드는 GlobalSettings.LoadFromDisk 한 곳에 모아 두었다.
         if (AppServices.Settings is GlobalSettings gs)
         {
-            gs.LoadFromDisk(app);
+            gs.LoadFromDisk(appSettings);
             return;
         }
 
         // 정상 경로에서는 도달하지 않는 방어 코드.
-        AppServices.Settings.AutoCopyToClipboard = app.AutoCopyToClipboard;
-        AppServices.Settings.LastSeenVersion = app.LastSeenVersion;
+        AppServices.Settings.AutoCopyToClipboard = appSettings.AutoCopyToClipboard;
+        AppServices.Settings.LastSeenVersion = appSettings.LastSeenVersion;
     }
 
     // 이전 사용자 데이터 파일이 하나라도 있으면 "첫 설치" 가 아니다.

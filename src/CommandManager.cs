@@ -281,11 +281,11 @@ namespace EvriTro
                 case Key.RightShift:
                     // Left then Right Shift does not match, because both taps must come from the
                     // same side.
-                    if (_lastKeyEventArgs.Key == e.Key)
+                    if (_lastShiftRelease.Key == e.Key)
                     {
                         // Taps are timed between releases. Releases at 0 ms and 420 ms count as a
                         // double tap; releases at 0 ms and 500 ms do not.
-                        if ((DateTime.Now - _lastKeyEventArgs.Time).TotalMilliseconds < 500)
+                        if ((DateTime.Now - _lastShiftRelease.Time).TotalMilliseconds < 500)
                         {
                             Serilog.Log.Debug("Double Shift {Key}", e.Key);
                             consumed = Raise(OnFocusSearch);
@@ -295,8 +295,8 @@ namespace EvriTro
                         }
                     }
 
-                    _lastKeyEventArgs.Key = e.Key;
-                    _lastKeyEventArgs.Time = DateTime.Now;
+                    _lastShiftRelease.Key = e.Key;
+                    _lastShiftRelease.Time = DateTime.Now;
                     break;
                 default:
                     return;
@@ -403,7 +403,7 @@ namespace EvriTro
         /// Starts as Key.None at DateTime.MinValue, so the first Shift release never counts as a
         /// double tap.
         /// </summary>
-        KeyEventLog _lastKeyEventArgs = new KeyEventLog();
+        KeyEventLog _lastShiftRelease = new KeyEventLog();
 
         private enum InputContext
         {

@@ -12,7 +12,7 @@ public partial class GospelCopyrightConsentWindow : Window
 {
     public GospelCopyrightConsentWindow() => InitializeComponent();
 
-    private void SaveButton_OnClick(object? sender, RoutedEventArgs e)
+    private void AgreeButton_OnClick(object? sender, RoutedEventArgs e)
     {
         // Without the expected view model there is nothing to check, so the dialog returns false.
         if (DataContext is not GospelCopyrightConsentViewModel vm)

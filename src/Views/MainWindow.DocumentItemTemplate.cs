@@ -83,23 +83,23 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         Grid.SetRow(header, 0);
         Grid.SetColumnSpan(header, 2);
 
-        var question = new TextBlock();
-        header.Children.Add(question);
-        question[!TextBlock.TextProperty] = new Binding("Title");
-        question.FontWeight = FontWeight.SemiBold;
-        question.TextTrimming = TextTrimming.CharacterEllipsis;
+        var titleText = new TextBlock();
+        header.Children.Add(titleText);
+        titleText[!TextBlock.TextProperty] = new Binding("Title");
+        titleText.FontWeight = FontWeight.SemiBold;
+        titleText.TextTrimming = TextTrimming.CharacterEllipsis;
 
-        var answer = new TextBlock();
-        header.Children.Add(answer);
-        answer[!TextBlock.TextProperty] = new Binding("Preview")
+        var previewText = new TextBlock();
+        header.Children.Add(previewText);
+        previewText[!TextBlock.TextProperty] = new Binding("Preview")
         {
             Converter = this.FindResource("TwoLineConverter") as IValueConverter
         };
-        answer.FontSize = 12;
-        answer[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
-        answer.MaxLines = 2;
-        answer.TextTrimming = TextTrimming.CharacterEllipsis;
-        answer.TextWrapping = TextWrapping.NoWrap;
+        previewText.FontSize = 12;
+        previewText[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
+        previewText.MaxLines = 2;
+        previewText.TextTrimming = TextTrimming.CharacterEllipsis;
+        previewText.TextWrapping = TextWrapping.NoWrap;
 
         var activeBadge = new TextBlock();
         grid.Children.Add(activeBadge);
@@ -111,14 +111,14 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         activeBadge.HorizontalAlignment = HorizontalAlignment.Right;
         activeBadge[!Visual.IsVisibleProperty] = new Binding("IsActive");
 
-        var answeredAt = new TextBlock();
-        grid.Children.Add(answeredAt);
-        Grid.SetColumn(answeredAt, 0);
-        Grid.SetRow(answeredAt, 1);
-        Grid.SetColumnSpan(answeredAt, 2);
-        answeredAt[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
-        answeredAt.FontSize = 11;
-        answeredAt[!TextBlock.TextProperty] = new Binding("LastModified")
+        var lastModifiedText = new TextBlock();
+        grid.Children.Add(lastModifiedText);
+        Grid.SetColumn(lastModifiedText, 0);
+        Grid.SetRow(lastModifiedText, 1);
+        Grid.SetColumnSpan(lastModifiedText, 2);
+        lastModifiedText[!TextBlock.ForegroundProperty] = new DynamicResourceExtension("SystemAccentColorDark1");
+        lastModifiedText.FontSize = 11;
+        lastModifiedText[!TextBlock.TextProperty] = new Binding("LastModified")
         {
             StringFormat = "{0:yyyy-MM-dd HH:mm}"
         };

@@ -345,10 +345,10 @@ namespace EvriTro.Views
         private void OnHelp(object? sender, CommandEventArgs e)
         {
             Log.Debug("OnHelp");
-            GuideWindow settingWindow = new GuideWindow
+            GuideWindow guideWindow = new GuideWindow
             {
             };
-            settingWindow.ShowDialog(this);
+            guideWindow.ShowDialog(this);
             e.Handled = true;
         }
 

@@ -45,7 +45,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         var invertBoolConverter = new InvertBoolConverter();
         var hasActiveDocumentConverter = new NullToBoolConverter();
         var missingActiveDocumentConverter = new NullToBoolConverter { Invert = true };
-        var fourLineConverter = new SingleLineConverter { MaxLines = 4 };
+        var fourLineConverter = new MaxLinesConverter { MaxLines = 4 };
 
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://EvriTro/Assets/icon.ico")));
         Title = "";

@@ -19,8 +19,8 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         resources["InvertedNullToBoolConverter"] = new NullToBoolConverter { Invert = true };
         resources["PromptModeIsMemoConverter"] = new PromptModeIsMemoConverter();
         resources["PromptModeIsGospelSongConverter"] = new PromptModeIsGospelSongConverter();
-        resources["TwoLineConverter"] = new SingleLineConverter { MaxLines = 2 };
-        resources["FourLineConverter"] = new SingleLineConverter { MaxLines = 4 };
+        resources["TwoLineConverter"] = new MaxLinesConverter { MaxLines = 2 };
+        resources["FourLineConverter"] = new MaxLinesConverter { MaxLines = 4 };
         resources["InvertBoolConverter"] = new InvertBoolConverter();
     }
 

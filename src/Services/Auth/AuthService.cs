@@ -219,8 +219,8 @@ public sealed class AuthService : IAuthService
             Log.Warning(ex, "Token refresh failed transiently");
             if (reuseValidTokenOnTransientFailure)
             {
-                var now = _session;
-                if (now is not null && DateTime.UtcNow < now.IdTokenExpiresAtUtc) return now.IdToken;
+                var session = _session;
+                if (session is not null && DateTime.UtcNow < session.IdTokenExpiresAtUtc) return session.IdToken;
             }
             return null;
         }

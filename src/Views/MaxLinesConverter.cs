@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace EvriTro.Views;
 
-public sealed class SingleLineConverter : IValueConverter
+public sealed class MaxLinesConverter : IValueConverter
 {
     public int MaxLines { get; set; } = 3;
 
