@@ -7,7 +7,7 @@ namespace EvriTro.Models;
 /// A search result line for a verse: a copy of the verse that draws its reference in bold before
 /// the text.
 /// </summary>
-public class FilteredBible : Bible, IHighlighedInlines
+public class FilteredBible : Bible, IHighlightedInlines
 {
     public FilteredBible(Bible bible)
     {

@@ -6,7 +6,7 @@ using Avalonia.Media;
 
 namespace EvriTro.Models;
 
-public class FilteredGospelSong : IHighlighedInlines
+public class FilteredGospelSong : IHighlightedInlines
 {
     private static readonly IBrush ServerBadgeBrush = new SolidColorBrush(Color.FromRgb(0x1E, 0x6F, 0xD9));
     private static readonly IBrush LocalBadgeBrush = new SolidColorBrush(Color.FromRgb(0x2E, 0x8B, 0x57));

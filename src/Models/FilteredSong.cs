@@ -6,7 +6,7 @@ using Avalonia.Media;
 
 namespace EvriTro.Models;
 
-public class FilteredSong : IHighlighedInlines
+public class FilteredSong : IHighlightedInlines
 {
     public FilteredSong(Song song)
     {

@@ -8,7 +8,7 @@ namespace EvriTro.ViewModels;
 /// <summary>
 /// 화면에 표시되는 본문 모델의 공통 베이스.
 /// 모드별 구체 모델은 <see cref="BiblePromptDocumentContent"/>,
-/// <see cref="NewSongDocumentContent"/>, <see cref="OldSongDocumentContent"/> 참조.
+/// <see cref="NewSongDocumentContent"/>, <see cref="HymnSongDocumentContent"/> 참조.
 /// 확장하려면 새 모드는 이 클래스를 상속.
 /// </summary>
 public abstract record PromptDocumentContent

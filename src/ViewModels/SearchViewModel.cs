@@ -11,7 +11,7 @@ namespace EvriTro.ViewModels;
 public class SearchViewModel : ViewModelBase
 {
     private string _searchText = string.Empty;
-    private ObservableCollection<IHighlighedInlines> _filteredItems = new();
+    private ObservableCollection<IHighlightedInlines> _filteredItems = new();
 
     public PromptMode PromptMode { get; set; }
 
@@ -29,7 +29,7 @@ public class SearchViewModel : ViewModelBase
     /// <summary>
     /// The Bible search replaces the whole collection; the song searches clear and refill it.
     /// </summary>
-    public ObservableCollection<IHighlighedInlines> FilteredItems
+    public ObservableCollection<IHighlightedInlines> FilteredItems
     {
         get => _filteredItems;
         set => this.RaiseAndSetIfChanged(ref _filteredItems, value);

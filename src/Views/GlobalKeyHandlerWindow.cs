@@ -4,7 +4,7 @@ using EvriTro.Services;
 namespace EvriTro.Views;
 
 /// <summary>
-/// Window that forwards keyboard events to AppCommandService.
+/// Window that forwards keyboard events to CommandManager.
 /// Extend this instead of Window to get global shortcuts for free.
 /// </summary>
 public class GlobalKeyHandlerWindow : LayoutSerializedWindow

@@ -21,7 +21,7 @@ public partial class HighlightedTextBlock : UserControl
         }
 
         // Any other or a null DataContext leaves the previous text shown.
-        if (DataContext is not IHighlighedInlines data)
+        if (DataContext is not IHighlightedInlines data)
         {
             return;
         }

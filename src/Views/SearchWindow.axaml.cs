@@ -333,7 +333,7 @@ public partial class SearchWindow : Window
                 .Where(a => a.Verse.ToString().StartsWith(verse));
         }
 
-        ViewModel.FilteredItems = new ObservableCollection<IHighlighedInlines>(
+        ViewModel.FilteredItems = new ObservableCollection<IHighlightedInlines>(
             sourceBooksFiltered.Select(a => new FilteredBible(a)));
 
         RecalculatePosition();
@@ -383,7 +383,7 @@ public partial class SearchWindow : Window
         {
             if (ViewModel != null)
             {
-                ViewModel.FilteredItems = new ObservableCollection<IHighlighedInlines>(finalResult);
+                ViewModel.FilteredItems = new ObservableCollection<IHighlightedInlines>(finalResult);
             }
 
             RecalculatePosition();

@@ -78,7 +78,7 @@ public class SearchTests
     }
 
     /// <summary>Types the query and waits past the 50 ms debounce.</summary>
-    private static List<IHighlighedInlines> Search(SearchWindow window, string text)
+    private static List<IHighlightedInlines> Search(SearchWindow window, string text)
     {
         window.SearchBox.Text = text;
         var until = DateTime.UtcNow.AddMilliseconds(250);
@@ -91,7 +91,7 @@ public class SearchTests
         return window.ViewModel!.FilteredItems.ToList();
     }
 
-    private static string[] Refs(IEnumerable<IHighlighedInlines> items) =>
+    private static string[] Refs(IEnumerable<IHighlightedInlines> items) =>
         items.Cast<Bible>().Select(b => $"{b.Book} {b.Chapter}:{b.Verse}").ToArray();
 
     private static void PressEnter(SearchWindow window)

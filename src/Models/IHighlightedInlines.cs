@@ -2,7 +2,7 @@ namespace EvriTro.Models;
 
 using Avalonia.Controls.Documents;
 
-public interface IHighlighedInlines
+public interface IHighlightedInlines
 {
     Inline[] HighlightedInlines { get; }
 }
