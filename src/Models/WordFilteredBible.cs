@@ -44,7 +44,7 @@ namespace EvriTro.Models
             if (_parentWindow is null)
                 return inlines.ToArray();
 
-            inlines.Add(new Run(ToVerseString()) {FontWeight = Avalonia.Media.FontWeight.Bold });
+            inlines.Add(new Run(ToVerseString()) {FontWeight = FontWeight.Bold });
 
             int startIndex = Text.IndexOf(FilterWord);
 

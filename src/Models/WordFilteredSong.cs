@@ -50,7 +50,7 @@ public class WordFilteredSong : FilteredSong, IDisposable
         inlines.Add(new InlineUIContainer(new TextBlock()
         {
             Text = $"{Song.Number} 장", FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right,
-            Margin = Avalonia.Thickness.Parse("0,0,10,0"), Width = 50
+            Margin = Thickness.Parse("0,0,10,0"), Width = 50
         }) { BaselineAlignment = BaselineAlignment.Center });
 
         // A title search highlights the title. A body search shows the title plain, then a line

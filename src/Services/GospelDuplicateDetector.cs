@@ -60,7 +60,7 @@ public static class GospelDuplicateDetector
     {
         if (localSongs is null || serverSongs is null || serverSongs.Count == 0) return new List<GospelDuplicateCandidate>();
 
-        var serverByKey = new Dictionary<string, GospelSong>(System.StringComparer.Ordinal);
+        var serverByKey = new Dictionary<string, GospelSong>(StringComparer.Ordinal);
         foreach (var server in serverSongs.Values)
         {
             var key = MatchKey(server);

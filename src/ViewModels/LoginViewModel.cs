@@ -144,7 +144,7 @@ public sealed class LoginViewModel : ViewModelBase, IDeviceCodePresenter, IDispo
         _ = RunSignInAsync(generation, token);
     }
 
-    private async System.Threading.Tasks.Task RunSignInAsync(int generation, CancellationToken ct)
+    private async Task RunSignInAsync(int generation, CancellationToken ct)
     {
         try
         {
@@ -186,7 +186,7 @@ public sealed class LoginViewModel : ViewModelBase, IDeviceCodePresenter, IDispo
         }
     }
 
-    private async System.Threading.Tasks.Task SetErrorAsync(int generation, string message, bool canRetry)
+    private async Task SetErrorAsync(int generation, string message, bool canRetry)
     {
         await Dispatcher.UIThread.InvokeAsync(() =>
         {

@@ -15,7 +15,7 @@ public class KeyboardBlockBehavior
 
     static KeyboardBlockBehavior()
     {
-        IsEnabledProperty.Changed.Subscribe((System.Action<AvaloniaPropertyChangedEventArgs<bool>>)(args =>
+        IsEnabledProperty.Changed.Subscribe(args =>
         {
             if (args.Sender is TabControl tab)
             {
@@ -28,7 +28,7 @@ public class KeyboardBlockBehavior
                     tab.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
                 }
             }
-        }));
+        });
     }
 
     private static void OnKeyDown(object? sender, KeyEventArgs e)

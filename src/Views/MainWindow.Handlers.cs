@@ -221,9 +221,7 @@ namespace EvriTro.Views
 
         private void Setting_OnClick(object? sender, RoutedEventArgs e)
         {
-            Setting settingWindow = new Setting
-            {
-            };
+            Setting settingWindow = new Setting();
             settingWindow.ShowDialog(this);
         }
 
@@ -345,9 +343,7 @@ namespace EvriTro.Views
         private void OnHelp(object? sender, CommandEventArgs e)
         {
             Log.Debug("OnHelp");
-            GuideWindow guideWindow = new GuideWindow
-            {
-            };
+            GuideWindow guideWindow = new GuideWindow();
             guideWindow.ShowDialog(this);
             e.Handled = true;
         }

@@ -34,8 +34,8 @@ public partial class MainWindow : GlobalKeyHandlerWindow
             e.Key != Key.Down)
             return;
 
-        if (e.Source is Avalonia.Visual source && 
-            source.FindAncestorOfType<Avalonia.Controls.ListBox>() is { } listBox && 
+        if (e.Source is Visual source && 
+            source.FindAncestorOfType<ListBox>() is { } listBox && 
             listBox.Classes.Contains("prevent-arrows"))
         {
             OnKeyDown(e);
@@ -184,7 +184,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
         }
     }
 
-    private async System.Threading.Tasks.Task ConfirmDeleteMergedGospelAsync(string uuid, string title)
+    private async Task ConfirmDeleteMergedGospelAsync(string uuid, string title)
     {
         try
         {
@@ -211,7 +211,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
     /// Afterwards LastSeenVersion is set to the running version, if the settings
     /// file can be safely written.
     /// </summary>
-    private async System.Threading.Tasks.Task HandleOnboardingAsync()
+    private async Task HandleOnboardingAsync()
     {
         var current = AppVersion.Current;
         var last = AppServices.Settings.LastSeenVersion;
@@ -293,9 +293,8 @@ public partial class MainWindow : GlobalKeyHandlerWindow
     /// </summary>
     private void Guide_OnClick(object? sender, RoutedEventArgs e)
     {
-        var owner = this;
         var window = new GuideWindow();
-        window.ShowDialog(owner);
+        window.ShowDialog(this);
     }
 
     private async void OnClipboardTextRequested(string text)
@@ -470,9 +469,7 @@ public partial class MainWindow : GlobalKeyHandlerWindow
             return;
         }
 
-        bool handled = ContentPanel.SelectVerseByNumber(index);
-
-        e.Handled = handled;
+        e.Handled = ContentPanel.SelectVerseByNumber(index);
     }
 
     private void OnFocusSearch(object? sender, CommandEventArgs e)

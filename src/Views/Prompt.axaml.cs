@@ -197,8 +197,7 @@ namespace EvriTro.Views
             {
                 return new Thickness(0);
             }
-            var padding = new Thickness(size.Width * 0.02d, size.Height * 0.02d);
-            return padding;
+            return new Thickness(size.Width * 0.02d, size.Height * 0.02d);
         }
     }
 }

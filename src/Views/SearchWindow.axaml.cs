@@ -286,7 +286,7 @@ public partial class SearchWindow : Window
                 .ToList();
             if (matchedKeys.Count == 0)
             {
-                Log.Debug($"No matched Key");
+                Log.Debug("No matched Key");
                 return false;
             }
 

@@ -35,9 +35,9 @@ public sealed class AuthService : IAuthService
         TokenStore? tokenStore = null,
         DeviceCodeFlowService? deviceFlow = null)
     {
-        _tokenClient = tokenClient ?? new FirebaseTokenClient(null);
-        _tokenStore = tokenStore ?? new TokenStore(null);
-        _deviceFlow = deviceFlow ?? new DeviceCodeFlowService(null);
+        _tokenClient = tokenClient ?? new FirebaseTokenClient();
+        _tokenStore = tokenStore ?? new TokenStore();
+        _deviceFlow = deviceFlow ?? new DeviceCodeFlowService();
     }
 
     public bool IsSignedIn => _session is not null;

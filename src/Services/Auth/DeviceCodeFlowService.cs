@@ -155,7 +155,7 @@ public sealed class DeviceCodeFlowService
             var parsed = JsonSerializer.Deserialize(json, AuthJsonContext.Default.DevicePollResponse);
             return parsed?.Data;
         }
-        catch (System.Text.Json.JsonException ex)
+        catch (JsonException ex)
         {
             Log.Debug(ex, "Non-JSON device poll response; treating as transient and retrying");
             return null;

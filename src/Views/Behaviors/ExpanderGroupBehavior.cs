@@ -28,7 +28,7 @@ public static class ExpanderGroupBehavior
 
     public static string? GetGroup(AvaloniaObject element)
     {
-        return element.GetValue(GroupProperty)!;
+        return element.GetValue(GroupProperty);
     }
 
     private static void OnGroupChanged(Expander sender, AvaloniaPropertyChangedEventArgs e)
