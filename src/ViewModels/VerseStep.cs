@@ -1,17 +1,3 @@
-using System.Net.Http;
-using System.Reactive;
-using System.Reactive.Linq;
-using System.Reactive.Subjects;
-using System.Text.Json;
-using Avalonia.Controls;
-using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Media;
-using EvriTro.Models;
-using EvriTro.Services;
-using ReactiveUI;
-using Serilog;
-
 namespace EvriTro.ViewModels;
 
 /// <summary>

@@ -1,32 +1,14 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reactive;
-using System.Reactive.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Avalonia.Input;
-using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Threading;
-using Avalonia.Styling;
-using Avalonia.Platform.Storage;
-using ReactiveUI;
-using EvriTro.Services;
-using EvriTro.ViewModels;
-using Serilog;
-using Path = System.IO.Path;
-using Avalonia.Controls.Shapes;
-using System.Text.Json;
 
 namespace EvriTro.Views;
 public sealed class NullToBoolConverter : IValueConverter

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Timers;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -9,10 +8,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform;
-using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using EvriTro.Services;
@@ -20,8 +16,6 @@ using EvriTro.ViewModels;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
 using Avalonia.Input;
-using Avalonia.Input.Platform;
-using EvriTro.Models;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
